@@ -1,0 +1,37 @@
+using System.Threading;
+using System.Threading.Tasks;
+using Application.Core;
+using AutoMapper;
+using AutoMapper.QueryableExtensions;
+using Domain;
+using MediatR;
+using Persistence;
+using Microsoft.EntityFrameworkCore;
+using System.Linq;
+
+namespace Application.CCTRecibos
+{
+    public class Details
+    {
+        public class Query : IRequest<Result<CCTRecibo>>
+        {
+            public int Id_Recibo{ get; set; }
+        }
+
+        public class Handler : IRequestHandler<Query, Result<CCTRecibo>>
+        {
+            private readonly DataContext _content;
+            private readonly IMapper _mapper;
+            public Handler(DataContext content, IMapper mapper)
+            {
+                _mapper = mapper;
+                _content = content;
+            }
+
+            public async Task<Result<CCTRecibo>> Handle(Query request, CancellationToken cancellationToken)
+            {
+                return Result<CCTRecibo>.Success(await _content.CCTRecibo.ProjectTo<CCTRecibo>(_mapper.ConfigurationProvider).FirstOrDefaultAsync(x => x.Id_Recibo == request.Id_Recibo));
+            }
+        }
+    }
+}

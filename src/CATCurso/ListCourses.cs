@@ -58,7 +58,7 @@ namespace Application.CATCurso
                         a.Nombre.Contains(request.Search ?? "") ||
                         a.AreaFormacion.Nombre.Contains(request.Search ?? "")
                     )
-                    && ((request.Code == 0) || (a.CodigoCurso == request.Code))
+                    && ((request.Code == 0) || (a.CodigoCurso == request.Code.ToString()))
                     join b in _context.AreaFormaciones
                     on a.AreaFormacionId equals b.Id
                     select new LstCourseEditions

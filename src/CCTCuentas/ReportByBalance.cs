@@ -219,7 +219,7 @@ namespace Application.CCTCuentas
                 {
                     Fecha = DateTime.Now.ToShortDateString(),
                     Hora = DateTime.Now.ToShortTimeString(),
-                    NumeroDeRegistros = Convert.ToInt32(valorPrestamoPersonal),
+                    NumeroDeRegistros = Convert.ToInt32(valorprestamoPersonal),
                     SaldoTotalDebito = 0,
                     SaldoTotalCredito = 0,
                     BalancesByType = new List<BalanceByType>()

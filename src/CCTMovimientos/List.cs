@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Application.ConverntionsDTO;
 using Application.Core;
 using AutoMapper;
 using AutoMapper.QueryableExtensions;

@@ -16,8 +16,6 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using Persistence;
-using SkiaSharp;
-using SkiaSharp.QrCode;
 
 namespace Application.CCTRecibos
 {

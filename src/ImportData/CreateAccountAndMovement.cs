@@ -1,5 +1,4 @@
 using Application.Core;
-using Application.ExcelHandler;
 using Application.ExternalServices;
 using Application.Interfaces;
 using Application.Operaciones;

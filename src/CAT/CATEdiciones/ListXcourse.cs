@@ -30,7 +30,7 @@ namespace Application.CAT.CATEdiciones
         public bool PreInscripcion { get; set; }
         public string AprobadoPor { get; set; }
         public int CATCursosId { get; set; }
-        public CATCursos CATCursos { get; set; }
+        public Domain.CATCursos CATCursos { get; set; }
         public int Year { get; set; }
     }
 

@@ -1,0 +1,7 @@
+namespace Application.DTOs
+{
+    public class ResponseDto
+    {
+        public string Information { get; set; }
+    }
+}

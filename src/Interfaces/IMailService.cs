@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Application.Interfaces
+{
+    public interface IMailService
+    {
+        Task SendEmailAsync(string toEmail, string subject, string htmlBody);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Application.Interfaces
+{
+    public interface IUserAccessor
+    {
+        string GetUsername();
+    }
+}

@@ -57,6 +57,7 @@ namespace Application.CCTMovimientos
 
 
                     _mapper.Map(request.CCTMovimiento,TransactionMov);
+                    AccountData.SaldoActual += Operation * TransactionMov.Valor;
 
                     try
                     {

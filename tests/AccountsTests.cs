@@ -3,10 +3,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using Application.CCTCuentas;
 using Application.CCTMovimientos;
-using Application.ExternalServices;
 using Domain;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Tests
@@ -208,24 +206,6 @@ namespace Tests
                 Data.Cuenta("ENT-1", "CONV-1", 1000m), Data.Cuenta("ENT-1", "CONV-2", 500m),
                 new CATConvenios { Fecha = DateTime.Now, CodigoInstitucional = "CONV-1", SGTEntidadIdEntidad = "ENT-1", CATEdiciones = edicion, Monto = 1000m },
                 new CATConvenios { Fecha = DateTime.Now, CodigoInstitucional = "CONV-2", SGTEntidadIdEntidad = "ENT-1", CATEdiciones = edicion, Monto = 500m });
-        }
-
-        private async Task<(AppUser User, CATInscripciones Inscripcion, int MoodleId)> SeedSuspendedEnrolment(string cuenta, decimal saldo)
-        {
-            var dpi = Data.NextDpi();
-            var user = Data.User("est" + dpi, dpi);
-            var persona = Data.Persona(user, dpi);
-            var edicion = Data.Edicion(Data.Curso("C-" + dpi, "Contabilidad", new AreaFormacion { Nombre = "Finanzas" }), cuenta);
-            var inscripcion = new CATInscripciones { AppUser = user, CATEdiciones = edicion, Estado = 1, FechaCreacion = DateTime.Now, FechaInscripcion = DateTime.Now };
-            await F.Seed(user, persona, inscripcion, Data.Cuenta(user.Id, cuenta, saldo));
-
-            using var scope = F.Provider.CreateScope();
-            var moodle = scope.ServiceProvider.GetRequiredService<Moodle>();
-            await moodle.CreateMoodleUser(persona, "Pass-1234");
-            var moodleId = F.Moodle.GetUser(dpi).Id;
-            await moodle.enrollStudentToCourse("5", moodleId.ToString(), edicion.Id.ToString(), true);
-            Assert.True(F.Moodle.GetEnrolments().Single(e => e.UserId == moodleId && e.CourseId == edicion.Id).Suspended);
-            return (user, inscripcion, moodleId);
         }
     }
 }

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using Application.ExternalServices;
+using Domain;
 using Example;
 using MediatR;
 using Microsoft.AspNetCore.Builder;
@@ -141,5 +143,27 @@ namespace Tests
         public Task InitializeAsync() => F.ResetAsync();
 
         public Task DisposeAsync() => Task.CompletedTask;
+
+        /// <summary>
+        /// A student enrolled in an edition whose account is the given one, known to the Moodle
+        /// stand-in and enrolled there suspended, as before paying.
+        /// </summary>
+        protected async Task<(AppUser User, CATInscripciones Inscripcion, int MoodleId)> SeedSuspendedEnrolment(string cuenta, decimal saldo)
+        {
+            var dpi = Data.NextDpi();
+            var user = Data.User("est" + dpi, dpi);
+            var persona = Data.Persona(user, dpi);
+            var edicion = Data.Edicion(Data.Curso("C-" + dpi, "Contabilidad", new AreaFormacion { Nombre = "Finanzas" }), cuenta);
+            var inscripcion = new CATInscripciones { AppUser = user, CATEdiciones = edicion, Estado = 1, FechaCreacion = DateTime.Now, FechaInscripcion = DateTime.Now };
+            await F.Seed(user, persona, inscripcion, Data.Cuenta(user.Id, cuenta, saldo));
+
+            using var scope = F.Provider.CreateScope();
+            var moodle = scope.ServiceProvider.GetRequiredService<Moodle>();
+            await moodle.CreateMoodleUser(persona, "Pass-1234");
+            var moodleId = F.Moodle.GetUser(dpi).Id;
+            await moodle.enrollStudentToCourse("5", moodleId.ToString(), edicion.Id.ToString(), true);
+            Assert.True(F.Moodle.GetEnrolments().Single(e => e.UserId == moodleId && e.CourseId == edicion.Id).Suspended);
+            return (user, inscripcion, moodleId);
+        }
     }
 }

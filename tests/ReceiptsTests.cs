@@ -3,11 +3,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using Application.CCTRecibos;
 using Application.DTOs;
-using Application.ExternalServices;
 using Domain;
 using GeneradorCybersource;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Tests
@@ -164,23 +162,6 @@ namespace Tests
                 ApellidoTarjeta = "Lopez",
                 DeviceFingerPrintID = "device-1"
             };
-        }
-
-        private async Task<(AppUser User, CATInscripciones Inscripcion, int MoodleId)> SeedSuspendedEnrolment(string cuenta, decimal saldo)
-        {
-            var dpi = Data.NextDpi();
-            var user = Data.User("est" + dpi, dpi);
-            var persona = Data.Persona(user, dpi);
-            var edicion = Data.Edicion(Data.Curso("C-" + dpi, "Contabilidad", new AreaFormacion { Nombre = "Finanzas" }), cuenta);
-            var inscripcion = new CATInscripciones { AppUser = user, CATEdiciones = edicion, Estado = 1, FechaCreacion = DateTime.Now, FechaInscripcion = DateTime.Now };
-            await F.Seed(user, persona, inscripcion, Data.Cuenta(user.Id, cuenta, saldo));
-
-            using var scope = F.Provider.CreateScope();
-            var moodle = scope.ServiceProvider.GetRequiredService<Moodle>();
-            await moodle.CreateMoodleUser(persona, "Pass-1234");
-            var moodleId = F.Moodle.GetUser(dpi).Id;
-            await moodle.enrollStudentToCourse("5", moodleId.ToString(), edicion.Id.ToString(), true);
-            return (user, inscripcion, moodleId);
         }
     }
 }

@@ -46,12 +46,12 @@ namespace Tests
             await F.Seed(Data.User("ana", dpi1), Data.User("luis", dpi2),
                 Typed(Data.Cuenta(dpi1, "C-1", 100m), "CHEQ.MONET"), Typed(Data.Cuenta(dpi2, "C-2", 40m), "CHEQ.MONET"),
                 Typed(Data.Cuenta(dpi2, "C-3", 0m), "CHEQ.MONET"), Typed(Data.Cuenta(dpi1, "P-1", 900m), "PRTPR"),
-                Typed(Data.Cuenta("nobody", "C-4", 80m), "CHEQ.MONET"));
+                Typed(Data.Cuenta(dpi2, "S-1", 60m), "AHORRO.COL"), Typed(Data.Cuenta("nobody", "C-4", 80m), "CHEQ.MONET"));
 
             var result = await F.Send(new ReportBalance.Query());
 
             Assert.True(result.IsSuccess);
-            Assert.Equal(new[] { 2, 2, 1, 0, 0 }, result.Value.Select(r => r.NumeroDeRegistros));
+            Assert.Equal(new[] { 2, 1, 1, 0, 0 }, result.Value.Select(r => r.NumeroDeRegistros));
         }
 
         [Fact]

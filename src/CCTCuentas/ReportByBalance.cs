@@ -210,7 +210,7 @@ namespace Application.CCTCuentas
                 {
                     Fecha = DateTime.Now.ToShortDateString(),
                     Hora = DateTime.Now.ToShortTimeString(),
-                    NumeroDeRegistros = Convert.ToInt32(valorChequera),
+                    NumeroDeRegistros = Convert.ToInt32(valorCuentaAhorrro),
                     SaldoTotalDebito = 0,
                     SaldoTotalCredito = 0,
                     BalancesByType = new List<BalanceByType>()

@@ -180,18 +180,27 @@ namespace Tests
             Assert.Equal("Solicitud no encontrada", (await F.Send(new Application.CAT.CATCertificacionSolicitud.Approve.Command { Id = solicitud.Id + 1 })).Error);
         }
 
-        [Fact]
-        public async Task Convenios_ImportData_creates_people_enrolments_accounts_and_Moodle_enrolments()
+        private static readonly object[] AgreementHeader = { "USERNAME", "DPI", "NOMBRES", "APELLIDOS", "FECHANACIMIENTO", "GENERO", "IDENTIDADCULTURAL", "COMUNIDADLINGUISTICA", "NIT", "NACIONALIDAD", "REDEPARTAMENTO", "REMUNICIPIO", "CELULAR", "PROGRADOACADEMICO", "PROPROFESIONUOFICIO", "LABACTIVIDADECONOMICA", "LABENTIDAD", "LABDEPENDENCIA", "LABPUESTOFUNCIONAL", "LABRENGLON", "LABEMPRESA", "LOGFECHAREGISTRO", "EMAIL", "CODIGOCUENTAEDICION", "CODIGOINSTITUCIONAL", "DELEGACION" };
+
+        private static object[] AgreementRow(string userName, string rowDpi) => new object[] { userName, rowDpi, "Ana", "Pérez", "1990-05-01", "F", "Ladina", "Español", Data.NitOf("1234567"), "GT", "01", "01", "55550000", "Licenciatura", "Abogada", "PUB", "Ministerio", "", "", "", "", "", userName + "@example.org", "26-12-01", "CI-9", "" };
+
+        // A signed-in staff user and an edition with an agreement "CI-9" and its fee plan.
+        private async Task<CATEdiciones> Agreement(int participantes)
         {
             await Staff("admin");
             var edition = await Edition();
             await F.Seed(
-                new CATConvenios { CodigoInstitucional = "CI-9", SGTEntidad = new SGTEntidad { IdEntidad = "E1", Entidad = "Ministerio de Salud" }, CATEdicionesId = edition.Id, Monto = 500m, Descuento = 20m, Participantes = 10, PagoExoneracion = 1, Certificacion = false },
+                new CATConvenios { CodigoInstitucional = "CI-9", SGTEntidad = new SGTEntidad { IdEntidad = "E1", Entidad = "Ministerio de Salud" }, CATEdicionesId = edition.Id, Monto = 500m, Descuento = 20m, Participantes = participantes, PagoExoneracion = 1, Certificacion = false },
                 new CCTPlanCuotas { CATEdicionesId = edition.Id, CodigoTipoTransaccion = 1, Monto = 300m });
+            return edition;
+        }
+
+        [Fact]
+        public async Task Convenios_ImportData_creates_people_enrolments_accounts_and_Moodle_enrolments()
+        {
+            var edition = await Agreement(10);
             var dpi = Data.NextDpi();
-            var header = new object[] { "USERNAME", "DPI", "NOMBRES", "APELLIDOS", "FECHANACIMIENTO", "GENERO", "IDENTIDADCULTURAL", "COMUNIDADLINGUISTICA", "NIT", "NACIONALIDAD", "REDEPARTAMENTO", "REMUNICIPIO", "CELULAR", "PROGRADOACADEMICO", "PROPROFESIONUOFICIO", "LABACTIVIDADECONOMICA", "LABENTIDAD", "LABDEPENDENCIA", "LABPUESTOFUNCIONAL", "LABRENGLON", "LABEMPRESA", "LOGFECHAREGISTRO", "EMAIL", "CODIGOCUENTAEDICION", "CODIGOINSTITUCIONAL", "DELEGACION" };
-            object[] Row(string userName, string rowDpi) => new object[] { userName, rowDpi, "Ana", "Pérez", "1990-05-01", "F", "Ladina", "Español", Data.NitOf("1234567"), "GT", "01", "01", "55550000", "Licenciatura", "Abogada", "PUB", "Ministerio", "", "", "", "", "", userName + "@example.org", "26-12-01", "CI-9", "" };
-            var file = Data.File(Data.Xlsx(header, Row("ana.perez", dpi), Row("mal.dpi", "1234567890123")), "convenio.xlsx");
+            var file = Data.File(Data.Xlsx(AgreementHeader, AgreementRow("ana.perez", dpi), AgreementRow("mal.dpi", "1234567890123")), "convenio.xlsx");
 
             var result = await F.Send(new Application.CAT_Convenios.ImportData.Command { File = file });
 
@@ -221,6 +230,18 @@ namespace Tests
 
             F.SignIn(null);
             Assert.False((await F.Send(new Application.CAT_Convenios.ImportData.Command { File = file })).IsSuccess);
+        }
+
+        [Fact]
+        public async Task Convenios_ImportData_takes_as_many_people_as_the_agreement_allows_and_refuses_one_more()
+        {
+            await Agreement(1);
+            var one = Data.File(Data.Xlsx(AgreementHeader, AgreementRow("ana.perez", Data.NextDpi())), "convenio.xlsx");
+            var two = Data.File(Data.Xlsx(AgreementHeader, AgreementRow("luis.gomez", Data.NextDpi()), AgreementRow("eva.ruiz", Data.NextDpi())), "convenio.xlsx");
+
+            Assert.Contains("Se guardaron 1 inscripciones", (await F.Send(new Application.CAT_Convenios.ImportData.Command { File = one })).Value.Select(r => r.Information));
+            Assert.Contains("La cantidad de participantes permitida (1) es menor a la enviada en el archivo excel (2).", (await F.Send(new Application.CAT_Convenios.ImportData.Command { File = two })).Value.Select(r => r.Information));
+            Assert.Equal(1, await F.Query(db => db.CATInscripciones.CountAsync()));
         }
     }
 }

@@ -24,14 +24,22 @@ namespace Tests
         {
         }
 
-        [Fact]
-        public async Task Bank_Load_records_the_slips_applies_the_good_row_and_reports_the_bad_one()
+        // A person with a balance of 300 on account CAP01; the bank code CAP01 pays with transaction type 2, which lowers the balance.
+        private async Task<SGPersona> BankPayer()
         {
             var dpi = Data.NextDpi();
             var user = Data.User("ana", dpi);
             var persona = Data.Persona(user, dpi);
             await F.Seed(user, persona, Data.Cuenta(user.Id, "CAP01", 300m), new CATTRansxCurso { CodigoBancario = "CAP01", CCTTiposDeTransaccionId = 2 },
                 new CCTTiposDeTransaccion { CodigoTipoTransaccion = 2, Operacion = "-1" });
+            return persona;
+        }
+
+        [Fact]
+        public async Task Bank_Load_records_the_slips_applies_the_good_row_and_reports_the_bad_one()
+        {
+            var persona = await BankPayer();
+            var dpi = persona.DPI;
             var file = Data.Xlsx(BankHeader,
                 new object[] { "Pago", "Central", "15/03/2025", "1001", "CAP01", persona.NIT, dpi, 300, "Ana Lopez", 77, 300, "0", "0", 300 },
                 new object[] { "Pago", "Central", "16/03/2025", "1002", "CAP01", persona.NIT, "1234", 100, "Luis Perez", 78, 100, "0", "0", 100 });
@@ -47,6 +55,25 @@ namespace Tests
             Assert.Equal(("1001", 2, 300m, 77), (movimiento.NumeroTransaccion, movimiento.CodigoTipoTransaccion, movimiento.Valor, movimiento.NumeroDeDocumentoContable));
             var slips = await F.Query(db => db.RIBTInap.OrderBy(r => r.Boleta).ToListAsync());
             Assert.Equal(new[] { ("1001", false, new DateTime(2025, 3, 15)), ("1002", true, new DateTime(2025, 3, 16)) }, slips.Select(s => (s.Boleta, s.Error, s.Fecha)));
+        }
+
+        [Fact]
+        public async Task Bank_Load_reports_slips_already_loaded_even_when_written_with_hyphens()
+        {
+            var persona = await BankPayer();
+            var dpi = persona.DPI;
+            var file = Data.File(Data.Xlsx(BankHeader,
+                new object[] { "Pago", "Central", "15/03/2025", "B-1001", "CAP01", persona.NIT, dpi, 100, "Ana Lopez", 77, 100, "0", "0", 100 },
+                new object[] { "Pago", "Central", "16/03/2025", "B1002", "CAP01", persona.NIT, dpi, 100, "Ana Lopez", 78, 100, "0", "0", 100 }), "banco.xlsx");
+            await F.Send(new Application.Bank.Load.Command { File = file });
+
+            var info = (await F.Send(new Application.Bank.Load.Command { File = file })).Value.Select(r => r.Information).ToList();
+
+            Assert.Contains("Ya se encuentra un movimiento cargado para la persona Ana Lopez en la fila 2", info);
+            Assert.Contains("Ya se encuentra un movimiento cargado para la persona Ana Lopez en la fila 3", info);
+            Assert.Equal("Se operaron 0 movimientos", info.Last());
+            Assert.Equal(100m, await F.Query(db => db.CCTCuenta.Select(c => c.SaldoActual).SingleAsync()));
+            Assert.Equal(new[] { "B1001", "B1002" }, await F.Query(db => db.CCTMovimiento.OrderBy(m => m.NumeroTransaccion).Select(m => m.NumeroTransaccion).ToListAsync()));
         }
 
         [Fact]

@@ -174,7 +174,7 @@ namespace Application.Bank
                     var dpi = Convert.ToString(excelSheets[0].Rows[i][6]);
                     var boleta = Convert.ToString(excelSheets[0].Rows[i][3]);
                     correct = decimal.TryParse(Convert.ToString(excelSheets[0].Rows[i][7]), out monto);
-                    var validBoleta = _context.RIBTInap.FirstOrDefault(x => x.Boleta == boleta);
+                    var validBoleta = _context.RIBTInap.FirstOrDefault(x => x.Boleta == boleta.Replace("-", ""));
 
                     var validDate = DateTime.TryParse(fechaString, out datesTemp);
                     if (!validDate)
@@ -359,7 +359,7 @@ namespace Application.Bank
                             
                         foreach (var item in rstCCTCuenta)
                         {
-                            var rstMovimiento = await _context.CCTMovimiento.Where(x => x.NumeroTransaccion == Convert.ToString(excelSheets[0].Rows[i][3])).FirstOrDefaultAsync();
+                            var rstMovimiento = await _context.CCTMovimiento.Where(x => x.NumeroTransaccion == _boleta.Replace("-", "")).FirstOrDefaultAsync();
                           
                             if (rstMovimiento == null && codigoTrans != 0)
                             {

@@ -312,9 +312,9 @@ namespace Application.CAT_Convenios
 
 
 
-                            if (convenio.Participantes < excelSheet.Rows.Count)
+                            if (convenio.Participantes < excelSheet.Rows.Count - 1)
                             {
-                                response.Add(new ResponseDto() { Information = $"La cantidad de participantes permitida ({convenio.Participantes}) es menor a la enviada en el archivo excel ({excelSheet.Rows.Count})." });
+                                response.Add(new ResponseDto() { Information = $"La cantidad de participantes permitida ({convenio.Participantes}) es menor a la enviada en el archivo excel ({excelSheet.Rows.Count - 1})." });
                                 continue;
                             }
 

@@ -95,6 +95,25 @@ namespace Tests
         }
 
         [Fact]
+        public async Task Approve_takes_the_exemption_percentage_off_the_opening_fee()
+        {
+            var approver = await Staff("aprobador");
+            var edition = await Edition(approver.Id);
+            var ana = await Student("ana");
+            var inscription = await Inscription(ana.User, edition, 0);
+            var transacciones = new CCTExoneracionesTransXCursos { Transacciones = "APERTURA DE CUENTA" };
+            await F.Seed(transacciones, new CCTPlanCuotas { CATEdicionesId = edition.Id, CodigoTipoTransaccion = 1, Monto = 350m });
+            await F.Seed(new CCTExoneraciones { UserAlumnoId = ana.User.Id, CATEdicionesId = edition.Id, Estado = 1, Transacciones = transacciones.Id, porcentaje_de_solicitud = 50m });
+
+            var result = await F.Send(new Application.Inscriptions.Approve.Command { Dto = new ApproveDto { Id = inscription.Id, Estado = 1 } });
+
+            Assert.True(result.IsSuccess, result.Error);
+            var account = await F.Query(db => db.CCTCuenta.SingleAsync());
+            Assert.Equal((175m, 175m), (account.SaldoInicial, account.SaldoActual));
+            Assert.Equal(175m, await F.Query(db => db.CCTMovimiento.Select(m => m.Valor).SingleAsync()));
+        }
+
+        [Fact]
         public async Task Approve_rejection_frees_the_seat_and_mistakes_are_refused()
         {
             var approver = await Staff("aprobador");

@@ -76,6 +76,21 @@ namespace Tests
         }
 
         [Fact]
+        public async Task Grades_keeps_a_course_whose_detailed_report_mentions_an_error()
+        {
+            var edition = await Edition();
+            var ana = await Student("ana", edition, 85m, true);
+            F.Moodle.SetGradeItems(ana.Persona.DPI, edition.Id, JsonNode.Parse(Items.Replace("[{", "[{\"itemname\":\"Corrección de errores\",\"itemtype\":\"mod\",\"gradeformatted\":\"65,00\"},{")).AsArray());
+            F.SignIn("ana");
+
+            var result = await F.Send(new Grades.Query());
+
+            Assert.True(result.IsSuccess, result.Error);
+            var grade = Assert.Single(result.Value);
+            Assert.Equal((edition.Id, "85.00", "80,00", "90,00"), (grade.EdicionId, grade.Nota, grade.NotaActividades, grade.NotaCertificacion));
+        }
+
+        [Fact]
         public async Task Grades_is_refused_without_session_or_Moodle_user()
         {
             await Student("luis", await Edition(), 0m, false);

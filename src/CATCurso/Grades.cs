@@ -162,7 +162,6 @@ namespace Application.CATCurso
                             if (detailResponse.Contains("exception") || detailResponse.Contains("error"))
                             {
                                 Console.WriteLine($"[MOODLE WARNING] Error en detalle curso {courseId}: {detailResponse}");
-                                continue;
                             }
 
                             dynamic detail = JsonConvert.DeserializeObject(detailResponse);

@@ -133,11 +133,10 @@ namespace Application.Inscriptions
                             return Result<Unit>.Failure("No se encontraron cuotas configuradas para inscripción");
 
                         // The result is truncated to int after rounding, e.g.
-                        // porcentaje_de_solicitud 50 and Monto 200 give 50/200*100 = 25, and then
-                        // amount = 200 - 25 = 175; a Monto of 0 produces a non-finite double, and
-                        // the cast to int does not give a usable value.
-                        var round = (decimal)(int)Math.Round((double)hasExoneration.porcentaje_de_solicitud /
-                                                             (double)price.Monto *
+                        // porcentaje_de_solicitud 50 and Monto 200 give 200*50/100 = 100, and then
+                        // amount = 200 - 100 = 100.
+                        var round = (decimal)(int)Math.Round((double)price.Monto *
+                                                             (double)hasExoneration.porcentaje_de_solicitud /
                                                              100);
                         amount = applyToInscription ? price.Monto - round : price.Monto;
                     }

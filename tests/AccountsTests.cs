@@ -39,7 +39,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task ReportBalance_counts_the_positive_accounts_of_users_by_type()
+        public async Task ReportBalance_counts_and_lists_the_positive_accounts_of_users_by_type()
         {
             var dpi1 = Data.NextDpi();
             var dpi2 = Data.NextDpi();
@@ -52,6 +52,8 @@ namespace Tests
 
             Assert.True(result.IsSuccess);
             Assert.Equal(new[] { 2, 1, 1, 0, 0 }, result.Value.Select(r => r.NumeroDeRegistros));
+            Assert.Equal(new[] { "Cheque Monetario 100 40", "Cuenta de Ahorro 60", "Préstamo Personal 900", "Préstamo de Consumo", "Préstamo de Vehículo" },
+                result.Value.Select(r => string.Join(" ", r.BalancesByType.SelectMany(g => g.balanceDetalle.Select(d => ((int)d.Debito).ToString()).Prepend(g.TipoDeCuenta)))));
         }
 
         [Fact]
@@ -75,7 +77,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task Movement_Create_refuses_no_session_and_unknown_account_and_validators_reject_incomplete_movements()
+        public async Task Movement_Create_refuses_no_session_an_unknown_account_or_transaction_type_and_validators_reject_incomplete_movements()
         {
             await SeedTransactionTypes();
             await F.Seed(Data.User("cajero"), Data.Cuenta("user-1", "A-1", 100m));
@@ -83,11 +85,14 @@ namespace Tests
             var noSession = await F.Send(new Create.Command { CCTMovimiento = Movement("user-1", "A-1", 2, "M-1", 10m) });
             F.SignIn("cajero");
             var unknown = await F.Send(new Create.Command { CCTMovimiento = Movement("user-1", "A-9", 2, "M-1", 10m) });
+            var unknownType = await F.Send(new Create.Command { CCTMovimiento = Movement("user-1", "A-1", 9, "M-1", 10m) });
             var incomplete = Movement("", "A-1", 2, "M-1", 0m);
 
             Assert.False(noSession.IsSuccess);
             Assert.Equal("Cuenta no encontrada", unknown.Message);
+            Assert.Equal("Tipo de transacción no encontrado", unknownType.Message);
             Assert.Equal(0, await F.Query(db => db.CCTMovimiento.CountAsync()));
+            Assert.Equal(100m, await F.Query(db => db.CCTCuenta.Select(c => c.SaldoActual).SingleAsync()));
             Assert.Equal(new[] { "CCTMovimiento.IdCliente", "CCTMovimiento.Valor" }, new Create.CommandValidator().Validate(new Create.Command { CCTMovimiento = incomplete }).Errors.Select(e => e.PropertyName));
             Assert.Equal(2, new Edit.CommandValidator().Validate(new Edit.Command { CCTMovimiento = incomplete }).Errors.Count);
             Assert.True(new Create.CommandValidator().Validate(new Create.Command { CCTMovimiento = Movement("user-1", "A-1", 2, "M-1", 10m) }).IsValid);

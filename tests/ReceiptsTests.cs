@@ -21,16 +21,7 @@ namespace Tests
         {
             var (user, inscripcion, moodleId) = await SeedSuspendedEnrolment("CUR-01", 250m);
 
-            Application.Core.Result<CCTRecibo> result;
-            Generador.AprobarCargos = true;
-            try
-            {
-                result = await F.Send(new Create.Command { DtoCCTRecibos = Payment(user.Id, "CUR-01", 250m) });
-            }
-            finally
-            {
-                Generador.AprobarCargos = false;
-            }
+            var result = await PayApproved(Payment(user.Id, "CUR-01", 250m));
 
             Assert.True(result.IsSuccess, result.Error);
             var recibo = await F.Query(db => db.CCTRecibo.SingleAsync());
@@ -41,6 +32,25 @@ namespace Tests
             Assert.Equal(0m, await F.Query(db => db.CCTCuenta.Select(c => c.SaldoActual).SingleAsync()));
             Assert.True(await F.Query(db => db.CATInscripciones.Select(i => i.Activo).SingleAsync()));
             Assert.False(F.Moodle.GetEnrolments().Single(e => e.UserId == moodleId && e.CourseId == inscripcion.CATEdicionesId).Suspended);
+        }
+
+        [Fact]
+        public async Task Create_gives_the_QR_and_movement_to_its_own_receipt_also_for_a_client_without_a_person_record()
+        {
+            var user = Data.User("ana", Data.NextDpi());
+            var other = Receipt("user-2", "A-2", 20m);
+            other.Id_Recibo = 1000;
+            await F.Seed(user, Data.Cuenta(user.Id, "A-1", 100m), other);
+
+            var result = await PayApproved(Payment(user.Id, "A-1", 40m));
+
+            Assert.True(result.IsSuccess, result.Error);
+            var recibo = await F.Query(db => db.CCTRecibo.SingleAsync(r => r.IdCliente == user.Id));
+            Assert.Equal(recibo.Id_Recibo, result.Value.Id_Recibo);
+            Assert.NotEmpty(recibo.CodigoQR);
+            Assert.Equal("", await F.Query(db => db.CCTRecibo.Where(r => r.Id_Recibo == 1000).Select(r => r.CodigoQR).SingleAsync()));
+            Assert.Equal(recibo.Id_Recibo, (await F.Query(db => db.CCTMovimiento.SingleAsync())).NumeroDeDocumentoContable);
+            Assert.Equal(60m, await F.Query(db => db.CCTCuenta.Select(c => c.SaldoActual).SingleAsync()));
         }
 
         [Fact]
@@ -139,6 +149,19 @@ namespace Tests
             Assert.True(result.IsSuccess);
             Assert.Null(missing);
             Assert.Equal(0, await F.Query(db => db.CCTRecibo.CountAsync()));
+        }
+
+        private async Task<Application.Core.Result<CCTRecibo>> PayApproved(DtoCCTRecibos pago)
+        {
+            Generador.AprobarCargos = true;
+            try
+            {
+                return await F.Send(new Create.Command { DtoCCTRecibos = pago });
+            }
+            finally
+            {
+                Generador.AprobarCargos = false;
+            }
         }
 
         private static CCTRecibo Receipt(string idCliente, string cuenta, decimal monto)

@@ -77,6 +77,10 @@ namespace Application.CCTCuentas
 
                 List<BalanceByType> balanceByTypeArray = new List<BalanceByType>();
                 List<BalanceDetalle> balanceByDetailArray = new List<BalanceDetalle>();
+                List<BalanceDetalle> detalleAhorro = new List<BalanceDetalle>();
+                List<BalanceDetalle> detallePrestamoTecnico = new List<BalanceDetalle>();
+                List<BalanceDetalle> detallePrestamoPersonal = new List<BalanceDetalle>();
+                List<BalanceDetalle> detallePrestamoVehiculo = new List<BalanceDetalle>();
                 List<ResponseBalance> incomeStatement = new List<ResponseBalance>();
                 int cont = 0;
                 int legth = 0;
@@ -125,7 +129,7 @@ namespace Application.CCTCuentas
                     }
                     if (item.TipoDeCuenta == "AHORRO.COL" && item.Debito != null && item.Debito > 0)
                     {
-                        balanceByDetailArray.Add(new BalanceDetalle
+                        detalleAhorro.Add(new BalanceDetalle
                         {
                             DPI = item.DPI,
                             Nombre = item.Nombre,
@@ -138,7 +142,7 @@ namespace Application.CCTCuentas
                     }
                     if (item.TipoDeCuenta == "PRTEQ" && item.Debito != null && item.Debito > 0)
                     {
-                        balanceByDetailArray.Add(new BalanceDetalle
+                        detallePrestamoTecnico.Add(new BalanceDetalle
                         {
                             DPI = item.DPI,
                             Nombre = item.Nombre,
@@ -151,7 +155,7 @@ namespace Application.CCTCuentas
                     }
                     if (item.TipoDeCuenta == "PRTPR" && item.Debito != null && item.Debito > 0)
                     {
-                        balanceByDetailArray.Add(new BalanceDetalle
+                        detallePrestamoPersonal.Add(new BalanceDetalle
                         {
                             DPI = item.DPI,
                             Nombre = item.Nombre,
@@ -164,7 +168,7 @@ namespace Application.CCTCuentas
                     }
                     if (item.TipoDeCuenta == "PRTVE" && item.Debito != null && item.Debito > 0)
                     {
-                        balanceByDetailArray.Add(new BalanceDetalle
+                        detallePrestamoVehiculo.Add(new BalanceDetalle
                         {
                             DPI = item.DPI,
                             Nombre = item.Nombre,
@@ -193,8 +197,8 @@ namespace Application.CCTCuentas
 
                 });
                 // The sort is finished with ToList, so the group keeps its own copy of the lines.
-                // Clearing the shared list afterwards does not empty groups already added.
-                balanceByTypeArray.Add(new BalanceByType
+                // Clearing that list afterwards does not empty groups already added.
+                incomeStatement[0].BalancesByType.Add(new BalanceByType
                 {
                     TipoDeCuenta = "Cheque Monetario",
                     TotalDebito = 0,
@@ -203,8 +207,8 @@ namespace Application.CCTCuentas
 
 
                 });
-                // The shared detail list is cleared after each group is built. Lines added to it
-                // later start from an empty list.
+                // The checking lines' list is cleared once its group is built; each other type
+                // keeps its lines in its own list, and each group goes to its type's header.
                 balanceByDetailArray.Clear();
                 incomeStatement.Add(new ResponseBalance
                 {
@@ -242,42 +246,42 @@ namespace Application.CCTCuentas
                     SaldoTotalCredito = 0,
                     BalancesByType = new List<BalanceByType>()
                 });
-                balanceByTypeArray.Add(new BalanceByType
+                incomeStatement[1].BalancesByType.Add(new BalanceByType
                 {
                     TipoDeCuenta = "Cuenta de Ahorro",
                     TotalDebito = 0,
                     TotalCredito = 0,
-                    balanceDetalle = balanceByDetailArray.OrderByDescending(x => x.Debito).ToList()
+                    balanceDetalle = detalleAhorro.OrderByDescending(x => x.Debito).ToList()
 
 
                 });
                 balanceByDetailArray.Clear();
-                balanceByTypeArray.Add(new BalanceByType
+                incomeStatement[3].BalancesByType.Add(new BalanceByType
                 {
                     TipoDeCuenta = "Préstamo de Consumo",
                     TotalDebito = 0,
                     TotalCredito = 0,
-                    balanceDetalle = balanceByDetailArray.OrderByDescending(x => x.Debito).ToList()
+                    balanceDetalle = detallePrestamoTecnico.OrderByDescending(x => x.Debito).ToList()
 
 
                 });
                 balanceByDetailArray.Clear();
-                balanceByTypeArray.Add(new BalanceByType
+                incomeStatement[2].BalancesByType.Add(new BalanceByType
                 {
                     TipoDeCuenta = "Préstamo Personal",
                     TotalDebito = 0,
                     TotalCredito = 0,
-                    balanceDetalle = balanceByDetailArray.OrderByDescending(x => x.Debito).ToList()
+                    balanceDetalle = detallePrestamoPersonal.OrderByDescending(x => x.Debito).ToList()
 
 
                 });
                 balanceByDetailArray.Clear();
-                balanceByTypeArray.Add(new BalanceByType
+                incomeStatement[4].BalancesByType.Add(new BalanceByType
                 {
                     TipoDeCuenta = "Préstamo de Vehículo",
                     TotalDebito = 0,
                     TotalCredito = 0,
-                    balanceDetalle = balanceByDetailArray.OrderByDescending(x => x.Debito).ToList()
+                    balanceDetalle = detallePrestamoVehiculo.OrderByDescending(x => x.Debito).ToList()
 
 
                 });

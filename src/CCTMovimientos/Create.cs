@@ -11,7 +11,6 @@ using Application.Interfaces;
 using Application.ExternalServices;
 using Application.Toolbox;
 using System;
-using System.Net.Http;
 
 namespace Application.CCTMovimientos
 {
@@ -34,10 +33,12 @@ namespace Application.CCTMovimientos
         {
             private readonly DataContext _context;
             private readonly IUserAccessor _userAccessor;
+            private readonly Moodle _moodle;
 
-            public Handler(DataContext context, IUserAccessor userAccessor)
+            public Handler(DataContext context, IUserAccessor userAccessor, Moodle moodle)
             {
                 _userAccessor = userAccessor;
+                _moodle = moodle;
                 _context = context;
             }
 
@@ -65,8 +66,13 @@ namespace Application.CCTMovimientos
                     catch
                     {
                         //Appliying sql
-                        var sql = "select Operacion from CCTTiposDeTransaccion where CodigoTipoTransaccion = {0}";
-                        Operation = _context.Database.ExecuteSqlRaw(sql, request.CCTMovimiento.CodigoTipoTransaccion);
+                        var sql = "select \"Operacion\" as \"Value\" from \"CCTTiposDeTransaccion\" where \"CodigoTipoTransaccion\" = {0}";
+                        var operacion = _context.Database.SqlQueryRaw<string>(sql, request.CCTMovimiento.CodigoTipoTransaccion).AsEnumerable().FirstOrDefault();
+                        if (operacion == null)
+                        {
+                            return Response<Unit>.Fail(Unit.Value, "Tipo de transacción no encontrado");
+                        }
+                        Operation = Convert.ToInt32(operacion);
                     }
                     
 
@@ -104,7 +110,7 @@ namespace Application.CCTMovimientos
                             var persona = await _context.SGPersona.FirstOrDefaultAsync(x => x.AppUserId == request.CCTMovimiento.IdCliente);
                             if (persona != null)
                             {
-                                var moodleClient = new Moodle(_context, new HttpClient());
+                                var moodleClient = _moodle;
                                 var toolBox = new ToolBoxHelper();
                                 var moodleUserId = toolBox.getIdUser(await moodleClient.searchUserByDpi(persona.DPI));
                                 if (moodleUserId > 0)

@@ -39,6 +39,10 @@ namespace Application.CCTMovimientos
                 if (AccountData != null)
                 {
                     CCTTiposDeTransaccion TransactionType = await _context.CCTTiposDeTransaccion.FirstOrDefaultAsync(x => x.CodigoTipoTransaccion == request.CodigoTipoTransaccion, CancellationToken.None);
+                    if (TransactionType == null)
+                    {
+                        return Result<Unit>.Failure("No se encontro el tipo de transacción del movimiento solicitado.");
+                    }
 
                     int Operation = Convert.ToInt32(TransactionType.Operacion);
                     var movimiento = await _context.CCTMovimiento.FindAsync(new object[] { request.IdCliente, request.Cuenta, request.CodigoTipoTransaccion, request.NumeroTransaccion }, cancellationToken);

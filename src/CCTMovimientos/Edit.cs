@@ -43,6 +43,10 @@ namespace Application.CCTMovimientos
                 if (AccountData != null)
                 {
                     CCTTiposDeTransaccion TransactionType = await _context.CCTTiposDeTransaccion.FindAsync(request.CCTMovimiento.CodigoTipoTransaccion);
+                    if (TransactionType == null)
+                    {
+                        return Result<Unit>.Failure("No se ha encontrado el tipo de transacción indicado.");
+                    }
 
                     int Operation = Convert.ToInt32(TransactionType.Operacion);
                     var TransactionMov = await _context.CCTMovimiento.FindAsync(request.CCTMovimiento.IdCliente, request.CCTMovimiento.Cuenta,request.CCTMovimiento.CodigoTipoTransaccion, request.CCTMovimiento.NumeroTransaccion);

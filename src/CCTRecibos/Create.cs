@@ -32,9 +32,12 @@ namespace Application.CCTRecibos
 
             private readonly IOptions<AppConfiguration> appConfiguration;
 
-            public Handler(DataContext context, IOptions<AppConfiguration> appConfiguration)
+            private readonly Moodle _moodle;
+
+            public Handler(DataContext context, IOptions<AppConfiguration> appConfiguration, Moodle moodle)
             {
                 _context = context;
+                _moodle = moodle;
                 this.appConfiguration = appConfiguration;
             }
 
@@ -126,18 +129,18 @@ namespace Application.CCTRecibos
                 }
 
 
-                _context.CCTRecibo.Add(new CCTRecibo { IdCliente = request.DtoCCTRecibos.IdCliente, Cuenta = request.DtoCCTRecibos.Cuenta, FechaEmision = helper.todayDate(), Monto = request.DtoCCTRecibos.Monto, Estado = request.DtoCCTRecibos.Estado, CodigoQR = request.DtoCCTRecibos.CodigoQR });
+                var nuevoRecibo = _context.CCTRecibo.Add(new CCTRecibo { IdCliente = request.DtoCCTRecibos.IdCliente, Cuenta = request.DtoCCTRecibos.Cuenta, FechaEmision = helper.todayDate(), Monto = request.DtoCCTRecibos.Monto, Estado = request.DtoCCTRecibos.Estado, CodigoQR = request.DtoCCTRecibos.CodigoQR }).Entity;
 
 
                 var result2 = await _context.SaveChangesAsync() > 0;
                 if (!result2) return Result<CCTRecibo>.Failure("Error al crear datos del tipo de cuenta");
 
 
-                int maximoRecibo = await _context.CCTRecibo.MaxAsync(x => x.Id_Recibo); 
+                int maximoRecibo = nuevoRecibo.Id_Recibo;
 
                 CCTRecibo MiRecibo = await _context.CCTRecibo.FirstOrDefaultAsync(x => x.Id_Recibo == maximoRecibo);
 
-                var url = String.Format("https://files.example/files/{0}/{1}/{2}.pdf", persona.DPI, request.DtoCCTRecibos.Cuenta,  maximoRecibo);
+                var url = String.Format("https://files.example/files/{0}/{1}/{2}.pdf", persona?.DPI ?? user.DPI, request.DtoCCTRecibos.Cuenta,  maximoRecibo);
                 var path = helper.generateQRCode(url);
                 var imageArray = System.IO.File.ReadAllBytes(path);
                 var result = Convert.ToBase64String(imageArray);
@@ -192,7 +195,7 @@ namespace Application.CCTRecibos
                             {
                                 Console.WriteLine($"[TARJETA-ACTIVACIÓN] ✓ Persona encontrada - DPI: {persona.DPI}");
                                 
-                                var moodle = new Moodle(_context, new System.Net.Http.HttpClient());
+                                var moodle = _moodle;
                                 var toolBox = new ToolBoxHelper();
 
                                 // Buscar usuario en Moodle

@@ -185,7 +185,9 @@ namespace Tests
         public async Task ListMyCourses_lists_the_student_certified_courses_with_an_edition()
         {
             var area = new AreaFormacion { Nombre = "Finanzas" };
-            var excel = Course(area, "101", "Excel");
+            var excel = Course(area, "101", "Excel", "Presencial", "2", 3);
+            excel.Contacto = "cursos@example.org";
+            excel.imageUrl = "img/excel.png";
             await F.Seed(excel, Data.Edicion(excel, "11-01-01-26"));
             await F.Seed(new Usuarios_certificacion { SGPersonaId = "persona-1", Curso = new Cursos_certificacion { Id = excel.Id, Nombre = "Excel certificado", CodigoCuenta = "11-01-01-26", is_active = true } });
 
@@ -194,7 +196,8 @@ namespace Tests
 
             var course = Assert.Single(result.Value);
             Assert.Equal("Excel certificado", course.Nombre);
-            Assert.Equal("11-01-01-26", Assert.IsType<LstCourseEditions>(course.Editions).CodigoCuenta);
+            var edition = Assert.IsType<LstCourseEditions>(course.Editions);
+            Assert.Equal(("11-01-01-26", 3, "cursos@example.org", "Presencial", "img/excel.png", "2"), (edition.CodigoCuenta, edition.Certificacion, edition.Contacto, edition.Modalidad, edition.ImageUrl, edition.Nivel));
             Assert.Empty(unknown.Value);
         }
 

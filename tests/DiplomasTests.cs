@@ -2,9 +2,12 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Domain;
+using MediatR;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Tests
@@ -100,6 +103,19 @@ namespace Tests
             Assert.Contains("Estimado/a Ana Lopez", body);
             Assert.Contains("Número de registro: D-10", body);
             Assert.False(nothing.IsSuccess);
+        }
+
+        [Fact]
+        public async Task SendNotifications_stops_when_cancelled_and_keeps_the_mails_already_sent()
+        {
+            await F.Seed(Diploma("1111", "Ana Lopez", "11-01-01-26", "Excel", "D-10", "ana@example.org"), Diploma("2222", "Luis Perez", "11-02-01-26", "Word", "D-11", "luis@example.org"));
+            using var scope = F.Provider.CreateScope();
+            using var cancel = new CancellationTokenSource(1500);
+
+            var result = await scope.ServiceProvider.GetRequiredService<IMediator>().Send(new Application.CAT.CATDiplomas.SendNotifications.Command { SendToAll = true }, cancel.Token);
+
+            Assert.Equal((1, 0), (result.Value.TotalSent, result.Value.TotalFailed));
+            Assert.Equal(new[] { 1, 2 }, await F.Query(db => db.Diplomas_back.Select(x => x.Imp).OrderBy(x => x).ToListAsync()));
         }
 
         [Fact]

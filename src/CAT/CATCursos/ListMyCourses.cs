@@ -63,17 +63,17 @@ namespace Application.CAT.CATCursos
                             AprobadoPor = a.AprobadoPor,
                             CATCursosId = a.CATCursosId,
                             Catedratico = a.Catedratico,
-                            Certificacion = x.Delegacion,
+                            Certificacion = a.CATCursos.Certificacion,
                             CodigoCuenta = a.CodigoCuenta,
                             CodigoCurso = a.CodigoCuenta,
                             Competencias = string.Empty,
-                            Contacto = x.Contacto,
+                            Contacto = a.CATCursos.Contacto,
                             Contenido = string.Empty,
                             QtyEnrollments = a.CupoActual,
                             NombreCurso = x.Nombre,
-                            Modalidad = x.Modalidad,
-                            ImageUrl = x.ImageUrl,
-                            Nivel = x.Nivel
+                            Modalidad = a.CATCursos.Modalidad,
+                            ImageUrl = a.CATCursos.imageUrl,
+                            Nivel = a.CATCursos.Nivel
                         }).FirstOrDefault();
                 });
 

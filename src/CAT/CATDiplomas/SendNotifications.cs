@@ -49,8 +49,8 @@ namespace Application.CAT.CATDiplomas
             }
 
             /// <summary>
-            /// Changes are saved once at the end, so cancelling partway or an error at save loses
-            /// the Imp updates for mails already sent.
+            /// Changes are saved once at the end, also when the request is cancelled partway, so
+            /// the mails already sent keep Imp 2; an error at save loses those Imp updates.
             /// </summary>
             public async Task<Result<NotificationResult>> Handle(Command request, CancellationToken cancellationToken)
             {
@@ -132,11 +132,14 @@ namespace Application.CAT.CATDiplomas
                         if (i < diplomas.Count - 1)
                         {
                             // Each send except the last waits five seconds, so 10 diplomas take
-                            // about 45 seconds. A cancelled delay is caught below as one failed
-                            // diploma, even though its mail already went and its Imp is 2, and the
-                            // loop goes on.
+                            // about 45 seconds. A cancelled delay ends the loop; the diplomas
+                            // already mailed are saved below.
                             await Task.Delay(5000, cancellationToken);
                         }
+                    }
+                    catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+                    {
+                        break;
                     }
                     catch (Exception ex)
                     {
@@ -148,7 +151,7 @@ namespace Application.CAT.CATDiplomas
                 }
 
                 // Guardar cambios
-                await _context.SaveChangesAsync(cancellationToken);
+                await _context.SaveChangesAsync(CancellationToken.None);
 
                 return Result<NotificationResult>.Success(result);
             }

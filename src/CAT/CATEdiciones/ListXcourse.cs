@@ -55,9 +55,8 @@ namespace Application.CAT.CATEdiciones
             {
                 var response = new List<Response>();
 
-                // The course navigation is not loaded with Include, so CATCursos stays null unless
-                // the context already tracks that course.
                 var validationExist = await _context.CATEdiciones
+                    .Include(x => x.CATCursos)
                     .Where(x => x.CATCursosId == request.CATCursosId)
                     .ToListAsync();
 

@@ -252,6 +252,28 @@ namespace Tests
         }
 
         [Fact]
+        public async Task Convenios_ImportData_enrols_a_repeated_row_once_and_reports_whom_Moodle_did_not_take()
+        {
+            await Agreement(10);
+            var row = AgreementRow("ana.perez", Data.NextDpi());
+            var file = Data.File(Data.Xlsx(AgreementHeader, row, row), "convenio.xlsx");
+            var token = Application.Settings.AppSettings.Current.TokenMoodle;
+            Application.Settings.AppSettings.Current.TokenMoodle = "wrong-token";
+            try
+            {
+                var replies = (await F.Send(new Application.CAT_Convenios.ImportData.Command { File = file })).Value.Select(r => r.Information).ToList();
+
+                Assert.Contains("Error: No se encontró ni se pudo crear el usuario de Moodle de la persona en la fila 2", replies);
+                Assert.Contains("La persona en la fila 3 ya se encuentra inscrita en esta edición", replies);
+                Assert.Equal((1, 1), (await F.Query(db => db.CATInscripciones.CountAsync()), await F.Query(db => db.CCTCuenta.CountAsync())));
+            }
+            finally
+            {
+                Application.Settings.AppSettings.Current.TokenMoodle = token;
+            }
+        }
+
+        [Fact]
         public async Task Convenios_ImportData_takes_as_many_people_as_the_agreement_allows_and_refuses_one_more()
         {
             await Agreement(1);

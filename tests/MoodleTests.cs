@@ -44,7 +44,7 @@ namespace Tests
             var luis = await SeedPersona("luis");
 
             var created = JsonNode.Parse(await moodle.CreateMoodleUser(ana, "Clave.1234"));
-            await moodle.CreateMoodleUser(luis);
+            var luisPassword = await moodle.CreateMoodleUser(luis);
 
             var user = F.Moodle.GetUser(ana.DPI);
             Assert.Equal((int)created[0]["id"], user.Id);
@@ -53,7 +53,9 @@ namespace Tests
             Assert.Equal("Ministerio", user.Institution);
             Assert.Equal("F", user.CustomFields["genero"]);
             Assert.Equal("Central", user.CustomFields["dlgcn"]);
-            Assert.Equal(12, F.Moodle.GetUser(luis.DPI).Password.Length);
+            Assert.Equal((12, luisPassword), (luisPassword.Length, F.Moodle.GetUser(luis.DPI).Password));
+            Assert.StartsWith("Error: {\"exception\"", await moodle.CreateMoodleUser(ana, "Clave.1234"));
+            Assert.Contains("usernameexists", await moodle.CreateMoodleUser(luis));
 
             var found = JsonNode.Parse(await moodle.searchUserByDpi(ana.DPI)).AsArray();
             Assert.Equal(user.Id, (int)found.Single()["id"]);
@@ -93,9 +95,8 @@ namespace Tests
             Assert.False(Enrolment().Suspended);
             Assert.NotEqual(enrolled.Id, Enrolment().Id);
 
-            Assert.Contains("\"result\":true", await moodle.unEnrollStudentToCourse("5", userId.ToString(), "901"));
+            Assert.Equal("null", await moodle.unEnrollStudentToCourse("5", userId.ToString(), "901"));
             Assert.Null(Enrolment());
-            Assert.Contains("User enrolment not found", await moodle.unEnrollStudentToCourse("5", userId.ToString(), "901"));
         }
 
         [Fact]

@@ -280,7 +280,9 @@ namespace Application.CAT_Convenios
 
                             var userId = userQuery != null ? userQuery.Id : "none";
                             int edicionIdss = edicion != null ? edicion.Id : 0;
-                            var inscripcionExistente = await _context.CATInscripciones.FirstOrDefaultAsync(x => x.AppUserId == userId && x.CATEdicionesId == edicionIdss, cancellationToken);
+                            // Las inscripciones de filas anteriores del archivo aún no están guardadas.
+                            var inscripcionExistente = _context.CATInscripciones.Local.FirstOrDefault(x => x.AppUserId == userId && x.CATEdicionesId == edicionIdss)
+                                ?? await _context.CATInscripciones.FirstOrDefaultAsync(x => x.AppUserId == userId && x.CATEdicionesId == edicionIdss, cancellationToken);
 
                             if (edicion == null)
                             {
@@ -389,7 +391,11 @@ namespace Application.CAT_Convenios
                                     {
                                         try
                                         {
-                                            await _moodle.enrollStudentToCourse("5", localUserId.ToString(), edicion.Id.ToString(), false);
+                                            var enrollResult = await _moodle.enrollStudentToCourse("5", localUserId.ToString(), edicion.Id.ToString(), false);
+                                            if (enrollResult.StartsWith("Error") || enrollResult.Contains("exception"))
+                                            {
+                                                throw new Exception(enrollResult);
+                                            }
 
                                             if(await _context.CATCertificacionSolicitudes.AnyAsync(x => x.AppUserId == userQuery.Id && x.CATCursosId == edicion.CATCursosId && x.Estado == 1))
                                             {
@@ -415,6 +421,14 @@ namespace Application.CAT_Convenios
                                             }
                                         }
                                     }
+                                    if (!validFechaNacimiend)
+                                    {
+                                        response.Add(new ResponseDto { Information = $"Error: No se pudo matricular en Moodle a la persona de la fila {currentRow}" });
+                                    }
+                                }
+                                else
+                                {
+                                    response.Add(new ResponseDto { Information = $"Error: No se encontró ni se pudo crear el usuario de Moodle de la persona en la fila {currentRow}" });
                                 }
                             }
 
@@ -436,6 +450,7 @@ namespace Application.CAT_Convenios
                     {
                         fs.Dispose();
                     }
+                    File.Delete(finalPath);
                 }
                     
 

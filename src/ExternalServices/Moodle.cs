@@ -73,7 +73,7 @@ namespace Application.ExternalServices
                     { "users[0][customfields][0][type]", "genero" },
                     { "users[0][customfields][0][value]", persona.Genero },
                     { "users[0][customfields][1][type]", "edad" },
-                    { "users[0][customfields][1][value]", (DateTime.Now.Year - birthday.Year).ToString() },
+                    { "users[0][customfields][1][value]", (DateTime.Now.Year - birthday.Year - (birthday.AddYears(DateTime.Now.Year - birthday.Year) > DateTime.Now ? 1 : 0)).ToString() },
                     { "users[0][customfields][2][type]", "comlin" },
                     { "users[0][customfields][2][value]", persona.ComunidadLinguistica },
                     { "users[0][customfields][3][type]", "identidad" },
@@ -94,8 +94,8 @@ namespace Application.ExternalServices
                 // Envía la solicitud POST
                 var response = await _httpClient.PostAsync(url, new FormUrlEncodedContent(parameters));
                 // A non-success HTTP status throws here and becomes an "Error: ..." string. A 200
-                // response can still carry a Moodle exception in its JSON body, and that is
-                // returned as if it succeeded.
+                // response can still carry a Moodle exception in its JSON body (a username or
+                // email already taken); that body is returned after the same "Error: " prefix.
                 response.EnsureSuccessStatusCode();
                 
                 // Wait for 1000ms before processing the response
@@ -105,6 +105,10 @@ namespace Application.ExternalServices
                 var responseContent = await response.Content.ReadAsStringAsync();
                 // The delay above runs after the request has already completed, so it only slows
                 // the return by one second.
+                if (responseContent.Contains("\"exception\""))
+                {
+                    return $"Error: {responseContent}";
+                }
                 return responseContent;
             }
             catch (Exception ex)
@@ -378,7 +382,7 @@ namespace Application.ExternalServices
                     { "users[0][customfields][0][type]", "genero" },
                     { "users[0][customfields][0][value]", persona.Genero },
                     { "users[0][customfields][1][type]", "edad" },
-                    { "users[0][customfields][1][value]", (DateTime.Now.Year - birthday.Year).ToString() },
+                    { "users[0][customfields][1][value]", (DateTime.Now.Year - birthday.Year - (birthday.AddYears(DateTime.Now.Year - birthday.Year) > DateTime.Now ? 1 : 0)).ToString() },
                     { "users[0][customfields][2][type]", "comlin" },
                     { "users[0][customfields][2][value]", persona.ComunidadLinguistica },
                     { "users[0][customfields][3][type]", "identidad" },
@@ -414,8 +418,8 @@ namespace Application.ExternalServices
         }
 
         /// <summary>
-        /// Uses core_enrol_unenrol_user_enrolment, while setSuspendEnrollment unenrols through
-        /// enrol_manual_unenrol_users.
+        /// Unenrols through enrol_manual_unenrol_users, as setSuspendEnrollment does; a user who is
+        /// not enrolled is left as is.
         /// </summary>
         public async Task<string> unEnrollStudentToCourse(string roleid, string userid, string courseid)
         {
@@ -423,7 +427,7 @@ namespace Application.ExternalServices
             {
 
                 // Construye el URL para desmatricular usuarios
-                var url = AppSettings.Current.SiteUrl + "/webservice/rest/server.php?wstoken=" + AppSettings.Current.TokenMoodle + "&wsfunction=core_enrol_unenrol_user_enrolment&moodlewsrestformat=json";
+                var url = AppSettings.Current.SiteUrl + "/webservice/rest/server.php?wstoken=" + AppSettings.Current.TokenMoodle + "&wsfunction=enrol_manual_unenrol_users&moodlewsrestformat=json";
 
                 // Parámetros de los datos personalizados
                 var parameters = new Dictionary<string, string>
@@ -450,16 +454,16 @@ namespace Application.ExternalServices
                 return $"Error: {ex.Message}";
             }
         }
-        // Método sin parámetro de contraseña, genera una contraseña aleatoria
-        public async Task CreateMoodleUser(SGPersona persona)
+        // Método sin parámetro de contraseña, genera una contraseña aleatoria y la devuelve
+        public async Task<string> CreateMoodleUser(SGPersona persona)
         {
             // Builds 12 characters, each drawn independently with RandomNumberGenerator from a
             // 70-character set (26 lower case, 26 upper case, 10 digits, 8 symbols).
             string password = new string(Enumerable.Repeat("abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789!@#$%^&*", 12)
                 .Select(s => s[RandomNumberGenerator.GetInt32(s.Length)]).ToArray());
-            // The response, including any "Error: ..." string, is discarded, and the generated
-            // password is never returned to the caller.
-            await CreateMoodleUser(persona, password);
+            // Returns the generated password once the user is created, or the "Error: ..." text.
+            var result = await CreateMoodleUser(persona, password);
+            return result.StartsWith("Error") ? result : password;
         }
 
         // Actualiza un campo personalizado del usuario (core_user_update_users)

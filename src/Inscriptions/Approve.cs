@@ -203,8 +203,10 @@ namespace Application.Inscriptions
                             {
                                 // "5" is passed as the first argument to enrollStudentToCourse,
                                 // and the edition id is used as the Moodle course id.
-                                await _moodle.enrollStudentToCourse("5",
+                                var enrollResult = await _moodle.enrollStudentToCourse("5",
                                     Convert.ToString(userId), inscription.CATEdicionesId.ToString());
+                                if (enrollResult.StartsWith("Error") || enrollResult.Contains("exception"))
+                                    throw new Exception(enrollResult);
                                 enrolled = true;
                             }
                             catch (Exception e)
@@ -234,8 +236,10 @@ namespace Application.Inscriptions
                         {
                             try
                             {
-                                await _moodle.enrollStudentToCourse("5",
+                                var enrollResult = await _moodle.enrollStudentToCourse("5",
                                     Convert.ToString(userId), inscription.CATEdicionesId.ToString());
+                                if (enrollResult.StartsWith("Error") || enrollResult.Contains("exception"))
+                                    throw new Exception(enrollResult);
                                 enrolled = true;
                             }
                             catch (Exception e)

@@ -30,8 +30,6 @@ namespace MoodleStub
                     return EnrolUsers(parameters, state);
                 case "enrol_manual_unenrol_users":
                     return UnenrolUsers(parameters, state);
-                case "core_enrol_unenrol_user_enrolment":
-                    return UnenrolUserEnrolment(parameters, state);
                 case "core_course_create_courses":
                     return CreateCourses(parameters, state);
                 case "gradereport_overview_get_course_grades":
@@ -229,39 +227,6 @@ namespace MoodleStub
             }
         }
 
-        private static JsonNode UnenrolUserEnrolment(JsonObject parameters, MoodleState state)
-        {
-            JsonArray errors = new JsonArray();
-            lock (state.Sync)
-            {
-                if (MoodleParameters.Text(parameters, "ueid") != null)
-                {
-                    int enrolmentId = MoodleParameters.RequiredInt(parameters, "ueid", string.Empty);
-                    MoodleEnrolment enrolment = state.Enrolments.FirstOrDefault(e => e.Id == enrolmentId);
-                    RemoveOrReport(state, enrolment, "ueid=" + enrolmentId, errors);
-                }
-                else
-                {
-                    List<JsonObject> entries = RequiredList(parameters, "enrolments");
-                    List<KeyValuePair<int, int>> targets = new List<KeyValuePair<int, int>>();
-                    for (int i = 0; i < entries.Count; i++)
-                    {
-                        string context = "enrolments[" + i + "]: ";
-                        int userId = MoodleParameters.RequiredInt(entries[i], "userid", context);
-                        int courseId = MoodleParameters.RequiredInt(entries[i], "courseid", context);
-                        MoodleParameters.OptionalInt(entries[i], "roleid", context, 0);
-                        targets.Add(new KeyValuePair<int, int>(userId, courseId));
-                    }
-                    foreach (KeyValuePair<int, int> target in targets)
-                    {
-                        MoodleEnrolment enrolment = state.FindEnrolment(target.Key, target.Value);
-                        RemoveOrReport(state, enrolment, "userid=" + target.Key + ",courseid=" + target.Value, errors);
-                    }
-                }
-            }
-            return new JsonObject { ["result"] = errors.Count == 0, ["errors"] = errors };
-        }
-
         private static JsonNode CreateCourses(JsonObject parameters, MoodleState state)
         {
             List<JsonObject> entries = RequiredList(parameters, "courses");
@@ -403,18 +368,6 @@ namespace MoodleStub
                 throw MoodleException.InvalidParameter(context + "Invalid course id: " + courseId);
             }
             return courseId;
-        }
-
-        private static void RemoveOrReport(MoodleState state, MoodleEnrolment enrolment, string key, JsonArray errors)
-        {
-            if (enrolment == null)
-            {
-                errors.Add(new JsonObject { ["key"] = key, ["message"] = "User enrolment not found" });
-            }
-            else
-            {
-                state.Enrolments.Remove(enrolment);
-            }
         }
 
         private static MoodleException UsernameExists(string username)

@@ -56,7 +56,7 @@ namespace Application.Bank
                 
                 IExcelDataReader? reader = null;
                 var res = new DataSet();
-                var headers = new string[15];
+                var headers = new string[14];
                 var excelSheets = new DataTable[2];
                 var fechaString = "";
                 DateTime datesTemp;
@@ -158,7 +158,7 @@ namespace Application.Bank
                     headers[j] = Convert.ToString(excelSheets[0].Rows[0][j]).ToUpper();
                 }
 
-                if (encabezadoExcel.SequenceEqual(headers))
+                if (!encabezadoExcel.SequenceEqual(headers))
                 {
                     File.Delete(filePath);
                     return Result<List<Response>>.Failure("Estructura del encabezado incorrecta");
@@ -290,10 +290,10 @@ namespace Application.Bank
                         Monto = monto,
                         NombreCompleto = Convert.ToString(excelSheets[0].Rows[i][8]),
                         RecElectronico = Convert.ToString(excelSheets[0].Rows[i][9]),
-                        Efectivo = Convert.ToDecimal(excelSheets[0].Rows[i][10]),
+                        Efectivo = excelSheets[0].Rows[i].IsNull(10) ? 0 : Convert.ToDecimal(excelSheets[0].Rows[i][10]),
                         ChequesPropios = Convert.ToString(excelSheets[0].Rows[i][11]),
                         ChequesLocales = Convert.ToString(excelSheets[0].Rows[i][12]),
-                        Total = Convert.ToDecimal(excelSheets[0].Rows[i][13]),
+                        Total = excelSheets[0].Rows[i].IsNull(13) ? 0 : Convert.ToDecimal(excelSheets[0].Rows[i][13]),
                         Log = errorLog != "" ? errorLog : null,
                         Error = error
 
@@ -329,9 +329,11 @@ namespace Application.Bank
 
                 for (int i = 1; i < excelSheets[0].Rows.Count; i++)
                 {
+                    if (filasConError.Contains(i + 1))
+                        continue;
                     var nit = Convert.ToString(excelSheets[0].Rows[i][5]);
                     var dpi = Convert.ToString(excelSheets[0].Rows[i][6]);
-                    montoConverted = Convert.ToDecimal(excelSheets[0].Rows[i][10]);
+                    montoConverted = excelSheets[0].Rows[i].IsNull(10) ? 0 : Convert.ToDecimal(excelSheets[0].Rows[i][10]);
                     _boleta = Convert.ToString(excelSheets[0].Rows[i][3]);
                     codCapacitacion = Convert.ToString(excelSheets[0].Rows[i][4]);
                     codCapacitacion = codCapacitacion.Replace("-", ""); 
@@ -344,6 +346,7 @@ namespace Application.Bank
                                 transaccion = transXCurso.CCTTiposDeTransaccionId
                             }).ToListAsync();
 
+                        codigoTrans = 0;
                         foreach (var item in transXCurso)
                         {
                             codigoTrans = item.transaccion;

@@ -38,6 +38,7 @@ namespace Application.Bank
         {
             private readonly DataContext _context;
             private readonly IUserAccessor _userAccessor;
+            private static readonly HttpClient _httpClient = new HttpClient();
 
             public Handler(DataContext context, IUserAccessor userAccessor)
             {
@@ -136,6 +137,8 @@ namespace Application.Bank
                 }
                 catch
                 {
+                    fs.Close();
+                    File.Delete(filePath);
                     return Result<List<Response>>.Failure("Ocurrio un error al abrir el archivo asegurate que sea un formato excel valido");
                 }
 
@@ -391,7 +394,7 @@ namespace Application.Bank
                                             
                                             if(rstPerson != null){
                                                 Console.WriteLine($"[BANCO-ACTIVACIÓN] ✓ Persona encontrada - DPI: {rstPerson.DPI}");
-                                                var moodle = new Application.ExternalServices.Moodle(_context, new HttpClient());
+                                                var moodle = new Application.ExternalServices.Moodle(_context, _httpClient);
                                                 
                                                 Console.WriteLine($"[BANCO-ACTIVACIÓN] Buscando usuario en Moodle por DPI: {rstPerson.DPI}");
                                                 var searchUsr = await moodle.searchUserByDpi(rstPerson.DPI);
@@ -444,7 +447,10 @@ namespace Application.Bank
                         }
                     }
                     catch{
-
+                        listaRst.Add(new Response
+                        {
+                            Information = $"Ocurrio un error al operar el movimiento de la fila {i + 1}"
+                        });
                     }
 
                     

@@ -89,13 +89,13 @@ namespace Tests
         }
 
         [Fact]
-        public async Task Bank_Load_books_only_rows_without_errors_each_with_its_own_transaction_type_and_reads_a_blank_cash_cell_as_zero()
+        public async Task Bank_Load_books_only_rows_without_errors_each_with_its_own_transaction_type_and_reads_day_first_dates_and_blank_cash_as_zero()
         {
             var persona = await BankPayer();
             await F.Seed(Data.Cuenta(persona.AppUserId, "CAP02", 80m));
             object[] Row(string fecha, string boleta, string codigo, object efectivo) =>
                 new object[] { "Pago", "Central", fecha, boleta, codigo, persona.NIT, persona.DPI, 100, "Ana Lopez", 77, efectivo, "0", "0", 100 };
-            var file = Data.Xlsx(BankHeader, Row("15/03/2025", "1001", "CAP01", 100), Row("32/03/2025", "1002", "CAP01", 100),
+            var file = Data.Xlsx(BankHeader, Row("05/03/2025", "1001", "CAP01", 100), Row("32/03/2025", "1002", "CAP01", 100),
                 Row("17/03/2025", "1003", "CAP02", 50), Row("18/03/2025", "1004", "CAP01", null));
 
             var result = await F.Send(new Application.Bank.Load.Command { File = Data.File(file, "banco.xlsx") });
@@ -104,7 +104,8 @@ namespace Tests
             Assert.Equal(new[] { 200m, 80m }, await F.Query(db => db.CCTCuenta.OrderBy(c => c.Cuenta).Select(c => c.SaldoActual).ToListAsync()));
             var movimientos = await F.Query(db => db.CCTMovimiento.OrderBy(m => m.NumeroTransaccion).ToListAsync());
             Assert.Equal(new[] { ("1001", "CAP01", 2, 100m), ("1004", "CAP01", 2, 0m) }, movimientos.Select(m => (m.NumeroTransaccion, m.Cuenta, m.CodigoTipoTransaccion, m.Valor)));
-            Assert.Equal(0m, await F.Query(db => db.RIBTInap.Where(r => r.Boleta == "1004").Select(r => r.Efectivo).SingleAsync()));
+            var slips = await F.Query(db => db.RIBTInap.OrderBy(r => r.Boleta).ToListAsync());
+            Assert.Equal((new DateTime(2025, 3, 5), 0m), (slips[0].Fecha, slips[3].Efectivo));
         }
 
         [Fact]

@@ -179,16 +179,16 @@ namespace Application.Bank
                     correct = decimal.TryParse(Convert.ToString(excelSheets[0].Rows[i][7]), out monto);
                     var validBoleta = _context.RIBTInap.FirstOrDefault(x => x.Boleta == boleta.Replace("-", ""));
 
-                    var validDate = DateTime.TryParse(fechaString, out datesTemp);
+                    var validDate = DateTime.TryParseExact(
+                        fechaString,
+                        "dd/MM/yyyy",
+                        System.Globalization.CultureInfo.InvariantCulture,
+                        System.Globalization.DateTimeStyles.None,
+                        out datesTemp
+                    );
                     if (!validDate)
                     {
-                        validDate = DateTime.TryParseExact(
-                            fechaString,
-                            "dd/MM/yyyy",
-                            System.Globalization.CultureInfo.InvariantCulture,
-                            System.Globalization.DateTimeStyles.None,
-                            out datesTemp
-                        );
+                        validDate = DateTime.TryParse(fechaString, out datesTemp);
                     }
 
 

@@ -38,6 +38,7 @@ namespace Application.Bank
         {
             private readonly DataContext _context;
             private readonly IUserAccessor _userAccessor;
+            private static readonly HttpClient _httpClient = new HttpClient();
 
             public Handler(DataContext context, IUserAccessor userAccessor)
             {
@@ -56,7 +57,7 @@ namespace Application.Bank
                 
                 IExcelDataReader? reader = null;
                 var res = new DataSet();
-                var headers = new string[15];
+                var headers = new string[14];
                 var excelSheets = new DataTable[2];
                 var fechaString = "";
                 DateTime datesTemp;
@@ -136,6 +137,8 @@ namespace Application.Bank
                 }
                 catch
                 {
+                    fs.Close();
+                    File.Delete(filePath);
                     return Result<List<Response>>.Failure("Ocurrio un error al abrir el archivo asegurate que sea un formato excel valido");
                 }
 
@@ -158,7 +161,7 @@ namespace Application.Bank
                     headers[j] = Convert.ToString(excelSheets[0].Rows[0][j]).ToUpper();
                 }
 
-                if (encabezadoExcel.SequenceEqual(headers))
+                if (!encabezadoExcel.SequenceEqual(headers))
                 {
                     File.Delete(filePath);
                     return Result<List<Response>>.Failure("Estructura del encabezado incorrecta");
@@ -176,16 +179,16 @@ namespace Application.Bank
                     correct = decimal.TryParse(Convert.ToString(excelSheets[0].Rows[i][7]), out monto);
                     var validBoleta = _context.RIBTInap.FirstOrDefault(x => x.Boleta == boleta.Replace("-", ""));
 
-                    var validDate = DateTime.TryParse(fechaString, out datesTemp);
+                    var validDate = DateTime.TryParseExact(
+                        fechaString,
+                        "dd/MM/yyyy",
+                        System.Globalization.CultureInfo.InvariantCulture,
+                        System.Globalization.DateTimeStyles.None,
+                        out datesTemp
+                    );
                     if (!validDate)
                     {
-                        validDate = DateTime.TryParseExact(
-                            fechaString,
-                            "dd/MM/yyyy",
-                            System.Globalization.CultureInfo.InvariantCulture,
-                            System.Globalization.DateTimeStyles.None,
-                            out datesTemp
-                        );
+                        validDate = DateTime.TryParse(fechaString, out datesTemp);
                     }
 
 
@@ -290,10 +293,10 @@ namespace Application.Bank
                         Monto = monto,
                         NombreCompleto = Convert.ToString(excelSheets[0].Rows[i][8]),
                         RecElectronico = Convert.ToString(excelSheets[0].Rows[i][9]),
-                        Efectivo = Convert.ToDecimal(excelSheets[0].Rows[i][10]),
+                        Efectivo = excelSheets[0].Rows[i].IsNull(10) ? 0 : Convert.ToDecimal(excelSheets[0].Rows[i][10]),
                         ChequesPropios = Convert.ToString(excelSheets[0].Rows[i][11]),
                         ChequesLocales = Convert.ToString(excelSheets[0].Rows[i][12]),
-                        Total = Convert.ToDecimal(excelSheets[0].Rows[i][13]),
+                        Total = excelSheets[0].Rows[i].IsNull(13) ? 0 : Convert.ToDecimal(excelSheets[0].Rows[i][13]),
                         Log = errorLog != "" ? errorLog : null,
                         Error = error
 
@@ -329,9 +332,11 @@ namespace Application.Bank
 
                 for (int i = 1; i < excelSheets[0].Rows.Count; i++)
                 {
+                    if (filasConError.Contains(i + 1))
+                        continue;
                     var nit = Convert.ToString(excelSheets[0].Rows[i][5]);
                     var dpi = Convert.ToString(excelSheets[0].Rows[i][6]);
-                    montoConverted = Convert.ToDecimal(excelSheets[0].Rows[i][10]);
+                    montoConverted = excelSheets[0].Rows[i].IsNull(10) ? 0 : Convert.ToDecimal(excelSheets[0].Rows[i][10]);
                     _boleta = Convert.ToString(excelSheets[0].Rows[i][3]);
                     codCapacitacion = Convert.ToString(excelSheets[0].Rows[i][4]);
                     codCapacitacion = codCapacitacion.Replace("-", ""); 
@@ -344,6 +349,7 @@ namespace Application.Bank
                                 transaccion = transXCurso.CCTTiposDeTransaccionId
                             }).ToListAsync();
 
+                        codigoTrans = 0;
                         foreach (var item in transXCurso)
                         {
                             codigoTrans = item.transaccion;
@@ -388,7 +394,7 @@ namespace Application.Bank
                                             
                                             if(rstPerson != null){
                                                 Console.WriteLine($"[BANCO-ACTIVACIÓN] ✓ Persona encontrada - DPI: {rstPerson.DPI}");
-                                                var moodle = new Application.ExternalServices.Moodle(_context, new HttpClient());
+                                                var moodle = new Application.ExternalServices.Moodle(_context, _httpClient);
                                                 
                                                 Console.WriteLine($"[BANCO-ACTIVACIÓN] Buscando usuario en Moodle por DPI: {rstPerson.DPI}");
                                                 var searchUsr = await moodle.searchUserByDpi(rstPerson.DPI);
@@ -441,7 +447,10 @@ namespace Application.Bank
                         }
                     }
                     catch{
-
+                        listaRst.Add(new Response
+                        {
+                            Information = $"Ocurrio un error al operar el movimiento de la fila {i + 1}"
+                        });
                     }
 
                     

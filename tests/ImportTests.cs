@@ -120,6 +120,27 @@ namespace Tests
         }
 
         [Fact]
+        public async Task CreateAccountAndMovement_applies_a_payment_once_an_unknown_type_with_no_sign_and_refuses_a_wrong_header()
+        {
+            await F.Seed(Data.User("admin"), Data.User("ana"), new CCTTiposDeTransaccion { CodigoTipoTransaccion = 1, Operacion = "1" }, new CCTTiposDeTransaccion { CodigoTipoTransaccion = 2, Operacion = "-1" });
+            F.SignIn("admin");
+            var header = new object[] { "USERNAME", "CUENTA", "CODIGOTIPOCUENTA", "CODIGOTIPOTRANSACCION", "NUMEROTRANSACCION", "FECHA", "VALOR", "ESTATUSMOVIMIENTO", "63A" };
+            var file = Data.File(Data.Xlsx(header,
+                new object[] { "ana", "C-1", 3, 1, "T-1", "2025-03-15", 500, "AC", 1 },
+                new object[] { "ana", "C-1", 3, 2, "T-2", "2025-03-16", 200, "AC", 2 },
+                new object[] { "ana", "C-1", 3, 7, "T-3", "2025-03-17", 50, "AC", 3 }), "cuentas.xlsx");
+            header[0] = "USUARIO";
+
+            await F.Send(new CreateAccountAndMovement.Command { File = file });
+            var again = await F.Send(new CreateAccountAndMovement.Command { File = file });
+            var wrong = await F.Send(new CreateAccountAndMovement.Command { File = Data.File(Data.Xlsx(header), "cuentas.xlsx") });
+
+            Assert.Equal("Se cargaron 0 cuentas y se operacion 0 movimientos", Assert.Single(again.Value).Information);
+            Assert.Equal(300m, await F.Query(db => db.CCTCuenta.Select(c => c.SaldoActual).SingleAsync()));
+            Assert.Equal("Estructura del encabezado incorrecta", wrong.Error);
+        }
+
+        [Fact]
         public async Task CreateUser_creates_the_users_and_persons_of_good_rows_and_reports_a_bad_dpi()
         {
             var dpi = Data.NextDpi();
@@ -154,24 +175,56 @@ namespace Tests
         }
 
         [Fact]
+        public async Task CreateUser_ignores_a_row_whose_user_is_refused_and_stores_the_home_phone()
+        {
+            string dpi1 = Data.NextDpi(), dpi2 = Data.NextDpi();
+            var good = UserRow("nuevo2", dpi2, Data.NitOf(dpi2.Substring(0, 7)));
+            good[22] = "22223333";
+            good[37] = "ACTIVO";
+            var file = Data.Xlsx(UserHeader, UserRow("muñoz", dpi1, Data.NitOf(dpi1.Substring(0, 7))), good);
+
+            var result = await F.Send(new CreateUser.Command { File = Data.File(file, "usuarios.xlsx") });
+
+            Assert.StartsWith("Ocurrio un error al crear el usuario muñoz en la fila 2 fila ignorada", result.Message);
+            Assert.EndsWith("registros guardados 1", result.Message);
+            var persona = await F.Query(db => db.SGPersona.Include(p => p.AppUser).SingleAsync());
+            Assert.Equal(("nuevo2", "22223333", null), (persona.AppUser.UserName, persona.Telefono, persona.LabTelefono));
+        }
+
+        [Fact]
         public async Task LoadPayments_checks_the_header_of_upper_case_XLS_files_and_returns_a_reply()
         {
             var good = Csv(PaymentsHeader + "\nPago,Central,15/03/2025,1001,CAP01,1234567K,1234567890101,300,Ana Lopez,77,300,0,0,300\n");
             var lowerCase = new FormFileCollection { Data.File(Encoding.UTF8.GetBytes("a,b\n"), "pagos.xls") };
 
             var result = await F.Send(new LoadPayments.Command { Files = Files(good) });
-            var skipped = await F.Send(new LoadPayments.Command { Files = lowerCase });
+            var lower = await F.Send(new LoadPayments.Command { Files = lowerCase });
             var none = await F.Send(new LoadPayments.Command { Files = new FormFileCollection() });
             var narrow = await F.Send(new LoadPayments.Command { Files = Files(Csv(PaymentsHeader.Substring(0, PaymentsHeader.LastIndexOf(',')) + "\n")) });
             var duplicated = await F.Send(new LoadPayments.Command { Files = Files(Csv(PaymentsHeader.Replace("total", "monto") + "\n")) });
 
             Assert.True(result.IsSuccess);
             Assert.Equal("", Assert.Single(result.Value).Information);
-            Assert.True(skipped.IsSuccess);
+            Assert.Equal("La estructura del archivo Excel no es la correcta.", lower.Error);
             Assert.Equal("Debe seleccionar y enviar al menos un archivo para el procesamiento de pagos.", none.Error);
             Assert.Equal("La estructura del archivo Excel no es la correcta.", narrow.Error);
             Assert.Equal("Se encontro la columna: 'monto' duplicada, por favor verifique el archivo Excel a subir.", duplicated.Error);
             Assert.Equal(0, await F.Query(db => db.RIBTInap.CountAsync()));
+        }
+
+        [Fact]
+        public async Task LoadPayments_reads_workbooks_of_either_extension_and_compares_the_column_names()
+        {
+            var header = PaymentsHeader.Split(',').ToArray<object>();
+            var workbook = Data.Xlsx(header, new object[] { "Pago", "Central", "15/03/2025", "1001", "CAP01", "1234567K", "1234567890101", 300, "Ana Lopez", 77, 300, 0, 0, 300 });
+
+            var xls = await F.Send(new LoadPayments.Command { Files = Files(Data.File(workbook, "pagos.XLS")) });
+            var narrow = await F.Send(new LoadPayments.Command { Files = Files(Data.File(Data.Xlsx(header.Skip(1).ToArray()), "pagos.xlsx")) });
+            var renamed = await F.Send(new LoadPayments.Command { Files = Files(Csv(PaymentsHeader.Replace("boleta", "recibo") + "\n")) });
+
+            Assert.True(xls.IsSuccess);
+            Assert.Equal("La estructura del archivo Excel no es la correcta.", narrow.Error);
+            Assert.Equal("La estructura del archivo Excel no es la correcta.", renamed.Error);
         }
 
         private static object[] UserRow(string userName, string dpi, string nit)

@@ -172,8 +172,8 @@ namespace Application.ImportData
                                 var encabezados = tab1.Rows[0];
 
                                 // Both header lists are sorted case-insensitively, so column order
-                                // in the sheet does not matter. Only the two counts are compared
-                                // below, so there must be exactly 26 columns.
+                                // in the sheet does not matter. Below, the counts are compared and
+                                // each name must be an expected one, so there must be exactly 26.
                                 var arrExcelEncabezados = encabezados.ItemArray.Select(s => s.ToString()).ToArray().OrderBy(s => s, StringComparer.OrdinalIgnoreCase).ToArray();
 
                                 Console.WriteLine($"Columna 5 fields: {arrEncabezados[12]} {arrEncabezados.Length}");
@@ -182,7 +182,7 @@ namespace Application.ImportData
 
 
                                 // Verifica que la tabla referente a la estructura de la tabla diploma
-                                if (arrEncabezados.Length != arrExcelEncabezados.Length)
+                                if (arrEncabezados.Length != arrExcelEncabezados.Length || arrExcelEncabezados.Any(s => !arrEncabezados.Contains(s.Trim(), StringComparer.OrdinalIgnoreCase)))
                                 {
                                     return Result<List<Response>>.Failure($"La estructura del archivo Excel no es la correcta.");
                                 }

@@ -48,6 +48,7 @@ namespace Application.ImportData
             private readonly IUserAccessor _userAccessor;
             private readonly UserManager<AppUser> _userManager;
             private readonly TokenService _tokenService;
+            private static readonly HttpClient _httpClient = new HttpClient();
             public Handler(DataContext context, IUserAccessor userAccessor, TokenService tokenService, UserManager<AppUser> userManager)
             {
                 _userAccessor = userAccessor;
@@ -65,7 +66,7 @@ namespace Application.ImportData
 
                 IExcelDataReader excelReader = null;
                 DataSet result = new DataSet();
-                string[] firstRow = new string[42];
+                string[] firstRow = new string[9];
                 DataTable[] excelSheets = new DataTable[10];
                 var now = DateTime.Now;
                 var response = new List<Response>();
@@ -109,7 +110,7 @@ namespace Application.ImportData
                     await request.File.CopyToAsync(stream);
                 }
 
-                FileStream stream2 = new FileStream(finalPath, FileMode.Open, FileAccess.Read);
+                using FileStream stream2 = new FileStream(finalPath, FileMode.Open, FileAccess.Read);
 
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
@@ -125,7 +126,7 @@ namespace Application.ImportData
                 result = excelReader.AsDataSet();
                 excelReader.Close();
 
-                for (int i = 0; i < result.Tables.Count; i++)
+                for (int i = 0; i < result.Tables.Count && i < excelSheets.Length; i++)
                 {
                     excelSheets[i] = result.Tables[i];
                 }
@@ -141,7 +142,7 @@ namespace Application.ImportData
                     firstRow[col] = Convert.ToString(excelSheets[0].Rows[0][col]).ToUpper();
                 }
 
-                if (firstRow.SequenceEqual(comparingFirstRow))
+                if (!firstRow.SequenceEqual(comparingFirstRow))
                 {
                     File.Delete(finalPath);
                     return Result<List<Response>>.Failure("Estructura del encabezado incorrecta");
@@ -242,15 +243,15 @@ namespace Application.ImportData
                     }
                     catch
                     {
-                        var query = string.Format("select Operacion from CCTTiposDeTransaccion where CodigoTipoTransaccion ={0}", numberTransaction);
-                        codigoTipoTransaccionSaldo = _context.Database.ExecuteSqlRaw(query);
+                        var query = "select \"Operacion\" as \"Value\" from \"CCTTiposDeTransaccion\" where \"CodigoTipoTransaccion\" = {0}";
+                        codigoTipoTransaccionSaldo = Convert.ToInt32(_context.Database.SqlQueryRaw<string>(query, numberTransaction).AsEnumerable().FirstOrDefault());
                     }
 
                     // DEBUG: Log para verificar condiciones de pago
                     System.Console.WriteLine($"[EXCEL] Procesando fila {i}: User={userName}, Cuenta={accountNumber}, TipoTrans={numberTransaction}, Monto={amount}");
                     System.Console.WriteLine($"[EXCEL] accountData!=null: {queryCuenta != null}, numberTransaction!=1: {numberTransaction != 1}, queryCCTMovimiento!=null: {queryCCTMovimiento != null}");
 
-                    if (queryCuenta != null && numberTransaction != 1 && queryCCTMovimiento != null)
+                    if (queryCuenta != null && numberTransaction != 1 && queryCCTMovimiento != null && !queryCCTMovimiento.Pagado)
                     {
                         System.Console.WriteLine($"[EXCEL] ✓ Condiciones cumplidas, procesando pago...");
                         var amountToSave = (Convert.ToDecimal(queryCuenta.SaldoActual) + (amount * codigoTipoTransaccionSaldo));
@@ -285,7 +286,7 @@ namespace Application.ImportData
                                     if (persona != null)
                                     {
                                         System.Console.WriteLine($"[ACTIVACIÓN] ✓ Persona encontrada - DPI: {persona.DPI}");
-                                        var moodle = new Moodle(_context, new System.Net.Http.HttpClient());
+                                        var moodle = new Moodle(_context, _httpClient);
                                         var toolBox = new Application.Toolbox.ToolBoxHelper();
 
                                         System.Console.WriteLine($"[ACTIVACIÓN] Buscando usuario en Moodle por DPI: {persona.DPI}");

@@ -19,6 +19,7 @@ using Microsoft.AspNetCore.Identity;
 using Domain;
 using Application.Interfaces;
 using Application.Toolbox;
+using Application.Settings;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
@@ -96,7 +97,7 @@ namespace Application.ImportData
                 //Read file
                 
                
-                FileStream stream2 = new FileStream(finalPath, FileMode.Open, FileAccess.Read);
+                using FileStream stream2 = new FileStream(finalPath, FileMode.Open, FileAccess.Read);
 
 
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -118,7 +119,7 @@ namespace Application.ImportData
                 reader.Close();
 
 
-                for (int i = 0; i < GetData.Tables.Count; i++)
+                for (int i = 0; i < GetData.Tables.Count && i < excelSheets.Length; i++)
                 {
                     excelSheets[i] = GetData.Tables[i];
                 }
@@ -204,11 +205,16 @@ namespace Application.ImportData
                         };
                         var createdUserId = newPerson.Id;
 
-                        var result = await _userManager.CreateAsync(newPerson, "<DEFAULT_PASSWORD>");
+                        var result = await _userManager.CreateAsync(newPerson, AppSettings.Current.DefaultPassword);
 
                         if (result.Succeeded)
                         {
                             CreateUserObject(newPerson);
+                        }
+                        else
+                        {
+                            response += string.Format("Ocurrio un error al crear el usuario {0} en la fila {1} fila ignorada\n", userName, row);
+                            continue;
                         }
 
                         try
@@ -239,7 +245,7 @@ namespace Application.ImportData
                                 LabPuestoFuncional = Convert.ToString(excelSheets[0].Rows[i][33]) == "NULL" ? null : Convert.ToString(excelSheets[0].Rows[i][33]),
                                 LabRenglon = Convert.ToString(excelSheets[0].Rows[i][34]) == "NULL" ? null : Convert.ToString(excelSheets[0].Rows[i][34]),
                                 LabEmpresa = Convert.ToString(excelSheets[0].Rows[i][35]) == "NULL" ? null : Convert.ToString(excelSheets[0].Rows[i][35]),
-                                LabTelefono = Convert.ToString(excelSheets[0].Rows[i][37]) == "NULL" ? null : Convert.ToString(excelSheets[0].Rows[i][37]),
+                                Telefono = Convert.ToString(excelSheets[0].Rows[i][22]) == "NULL" ? null : Convert.ToString(excelSheets[0].Rows[i][22]),
                                 isMigratedUser = true
                             };
 
@@ -256,6 +262,7 @@ namespace Application.ImportData
                         }
                         catch
                         {
+                            _context.ChangeTracker.Clear();
                             response += string.Format("Ocurrio un error al guardar los datos revisa que el formato este bien ultima fila guardada {0}", row);
                         }
                     

@@ -61,12 +61,16 @@ namespace Application.ImportData
 
                 for (int i = 0; i < request.Files.Count; i++)
                 {
-                    if (request.Files[i].FileName.EndsWith(".XLS"))
+                    if (request.Files[i].FileName.EndsWith(".XLS", StringComparison.OrdinalIgnoreCase) || request.Files[i].FileName.EndsWith(".XLSX", StringComparison.OrdinalIgnoreCase))
                     {
                         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                         using (var stream = request.Files[i].OpenReadStream())
                         {
-                            using (var reader = ExcelReaderFactory.CreateCsvReader(stream))
+                            // Un libro de Excel (binario D0 CF o comprimido 50 4B) se lee como libro; el texto separado por comas, como CSV
+                            var firma = new byte[2];
+                            stream.ReadAtLeast(firma, 2, false);
+                            stream.Position = 0;
+                            using (var reader = (firma[0] == 0xD0 && firma[1] == 0xCF) || (firma[0] == 0x50 && firma[1] == 0x4B) ? ExcelReaderFactory.CreateReader(stream) : ExcelReaderFactory.CreateCsvReader(stream))
                             {
 
                                 var dataSet = reader.AsDataSet(new ExcelDataSetConfiguration()
@@ -85,7 +89,7 @@ namespace Application.ImportData
                                                                 .OrderBy(s => s, StringComparer.OrdinalIgnoreCase)
                                                                 .ToArray();
 
-                                var headerRow = table.Rows[0];
+                                var headerRow = table.Rows.Count > 0 ? table.Rows[0] : table.NewRow();
                                 string[] actualColumnNames = headerRow.ItemArray
                                                               .Select(s=> s.ToString())
                                                               .ToArray();
@@ -102,7 +106,8 @@ namespace Application.ImportData
                                 
 
 
-                                if (sortedExpectedColumnNames.Length != sortedActualColumnNames.Length)
+                                if (sortedExpectedColumnNames.Length != sortedActualColumnNames.Length
+                                    || sortedActualColumnNames.Any(s => !sortedExpectedColumnNames.Contains(s.Trim(), StringComparer.OrdinalIgnoreCase)))
                                 {
                                     return Task.FromResult(Result<List<Response>>.Failure("La estructura del archivo Excel no es la correcta."));
                                 }

@@ -10,5 +10,6 @@ namespace Application.Settings
 
         public string SiteUrl { get; set; }
         public string TokenMoodle { get; set; }
+        public string DefaultPassword { get; set; }
     }
 }

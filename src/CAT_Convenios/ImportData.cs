@@ -24,6 +24,7 @@ using System.Linq;
 using Application.Operaciones;
 using Application.Core;
 using Application.Toolbox;
+using Application.Settings;
 
 namespace Application.CAT_Convenios
 {
@@ -194,7 +195,7 @@ namespace Application.CAT_Convenios
                                 newUser.UserName = userName;
                                 newUser.Email = email;
 
-                                var userCreated = await _userManager.CreateAsync(newUser, "<DEFAULT_PASSWORD>");
+                                var userCreated = await _userManager.CreateAsync(newUser, AppSettings.Current.DefaultPassword);
 
                                 if (!userCreated.Succeeded)
                                 {

@@ -38,10 +38,11 @@ namespace Application.Bank
         {
             private readonly DataContext _context;
             private readonly IUserAccessor _userAccessor;
-            private static readonly HttpClient _httpClient = new HttpClient();
+            private readonly Application.ExternalServices.Moodle _moodle;
 
-            public Handler(DataContext context, IUserAccessor userAccessor)
+            public Handler(DataContext context, IUserAccessor userAccessor, Application.ExternalServices.Moodle moodle)
             {
+                _moodle = moodle;
                 _context = context;
                 _userAccessor = userAccessor;
             }
@@ -394,7 +395,7 @@ namespace Application.Bank
                                             
                                             if(rstPerson != null){
                                                 Console.WriteLine($"[BANCO-ACTIVACIÓN] ✓ Persona encontrada - DPI: {rstPerson.DPI}");
-                                                var moodle = new Application.ExternalServices.Moodle(_context, _httpClient);
+                                                var moodle = _moodle;
                                                 
                                                 Console.WriteLine($"[BANCO-ACTIVACIÓN] Buscando usuario en Moodle por DPI: {rstPerson.DPI}");
                                                 var searchUsr = await moodle.searchUserByDpi(rstPerson.DPI);

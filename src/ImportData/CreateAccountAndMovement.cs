@@ -48,9 +48,10 @@ namespace Application.ImportData
             private readonly IUserAccessor _userAccessor;
             private readonly UserManager<AppUser> _userManager;
             private readonly TokenService _tokenService;
-            private static readonly HttpClient _httpClient = new HttpClient();
-            public Handler(DataContext context, IUserAccessor userAccessor, TokenService tokenService, UserManager<AppUser> userManager)
+            private readonly Moodle _moodle;
+            public Handler(DataContext context, IUserAccessor userAccessor, TokenService tokenService, UserManager<AppUser> userManager, Moodle moodle)
             {
+                _moodle = moodle;
                 _userAccessor = userAccessor;
                 _context = context;
                 _tokenService = tokenService;
@@ -286,7 +287,7 @@ namespace Application.ImportData
                                     if (persona != null)
                                     {
                                         System.Console.WriteLine($"[ACTIVACIÓN] ✓ Persona encontrada - DPI: {persona.DPI}");
-                                        var moodle = new Moodle(_context, _httpClient);
+                                        var moodle = _moodle;
                                         var toolBox = new Application.Toolbox.ToolBoxHelper();
 
                                         System.Console.WriteLine($"[ACTIVACIÓN] Buscando usuario en Moodle por DPI: {persona.DPI}");

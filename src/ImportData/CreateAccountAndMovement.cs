@@ -111,7 +111,7 @@ namespace Application.ImportData
                     await request.File.CopyToAsync(stream);
                 }
 
-                using FileStream stream2 = new FileStream(finalPath, FileMode.Open, FileAccess.Read);
+                using FileStream stream2 = new FileStream(finalPath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 4096, FileOptions.DeleteOnClose);
 
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 

@@ -97,7 +97,7 @@ namespace Application.ImportData
                 //Read file
                 
                
-                using FileStream stream2 = new FileStream(finalPath, FileMode.Open, FileAccess.Read);
+                using FileStream stream2 = new FileStream(finalPath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 4096, FileOptions.DeleteOnClose);
 
 
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);

@@ -395,10 +395,9 @@ namespace Application.Bank
                                             
                                             if(rstPerson != null){
                                                 Console.WriteLine($"[BANCO-ACTIVACIÓN] ✓ Persona encontrada - DPI: {rstPerson.DPI}");
-                                                var moodle = _moodle;
                                                 
                                                 Console.WriteLine($"[BANCO-ACTIVACIÓN] Buscando usuario en Moodle por DPI: {rstPerson.DPI}");
-                                                var searchUsr = await moodle.searchUserByDpi(rstPerson.DPI);
+                                                var searchUsr = await _moodle.searchUserByDpi(rstPerson.DPI);
                                                 Console.WriteLine($"[BANCO-ACTIVACIÓN] Resultado de búsqueda en Moodle: {searchUsr}");
                                                 int infoUser = toolBox.getIdUser(searchUsr);
                                                 Console.WriteLine($"[BANCO-ACTIVACIÓN] ID de usuario en Moodle: {infoUser}");
@@ -409,7 +408,7 @@ namespace Application.Bank
                                                     
                                                     // ACTIVAR USUARIO EN MOODLE
                                                     Console.WriteLine($"[BANCO-ACTIVACIÓN] Activando acceso en Moodle...");
-                                                    var resultadoActivacion = await moodle.setSuspendEnrollment(infoUser.ToString(), infoRst.CATEdicionesId.ToString(), false);
+                                                    var resultadoActivacion = await _moodle.setSuspendEnrollment(infoUser.ToString(), infoRst.CATEdicionesId.ToString(), false);
                                                     Console.WriteLine($"[BANCO-ACTIVACIÓN] Resultado de activación: {resultadoActivacion}");
                                                     
                                                     // ACTUALIZAR EL CAMPO ACTIVO EN LA BASE DE DATOS

@@ -110,12 +110,11 @@ namespace Application.CCTMovimientos
                             var persona = await _context.SGPersona.FirstOrDefaultAsync(x => x.AppUserId == request.CCTMovimiento.IdCliente);
                             if (persona != null)
                             {
-                                var moodleClient = _moodle;
                                 var toolBox = new ToolBoxHelper();
-                                var moodleUserId = toolBox.getIdUser(await moodleClient.searchUserByDpi(persona.DPI));
+                                var moodleUserId = toolBox.getIdUser(await _moodle.searchUserByDpi(persona.DPI));
                                 if (moodleUserId > 0)
                                 {
-                                    var suspRes = await moodleClient.setSuspendEnrollment(moodleUserId.ToString(), inscription.CATEdicionesId.ToString(), false);
+                                    var suspRes = await _moodle.setSuspendEnrollment(moodleUserId.ToString(), inscription.CATEdicionesId.ToString(), false);
                                     Console.WriteLine("[MANUAL-ACTIVACIÓN] Moodle Response: " + suspRes);
                                     inscription.Activo = true;
                                 }

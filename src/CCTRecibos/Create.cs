@@ -195,12 +195,11 @@ namespace Application.CCTRecibos
                             {
                                 Console.WriteLine($"[TARJETA-ACTIVACIÓN] ✓ Persona encontrada - DPI: {persona.DPI}");
                                 
-                                var moodle = _moodle;
                                 var toolBox = new ToolBoxHelper();
 
                                 // Buscar usuario en Moodle
                                 Console.WriteLine($"[TARJETA-ACTIVACIÓN] Buscando usuario en Moodle por DPI: {persona.DPI}");
-                                var userResp = await moodle.searchUserByDpi(persona.DPI);
+                                var userResp = await _moodle.searchUserByDpi(persona.DPI);
                                 Console.WriteLine($"[TARJETA-ACTIVACIÓN] Resultado de búsqueda en Moodle: {userResp}");
                                 
                                 var userId = toolBox.getIdUser(userResp);
@@ -214,7 +213,7 @@ namespace Application.CCTRecibos
                                     
                                     // Activar acceso en Moodle (suspend = false)
                                     Console.WriteLine($"[TARJETA-ACTIVACIÓN] Activando acceso en Moodle...");
-                                    var responseMoodle = await moodle.setSuspendEnrollment(userId.ToString(), inscription.CATEdicionesId.ToString(), false);
+                                    var responseMoodle = await _moodle.setSuspendEnrollment(userId.ToString(), inscription.CATEdicionesId.ToString(), false);
                                     Console.WriteLine($"[TARJETA-ACTIVACIÓN] Resultado de activación: {responseMoodle}");
                                     
                                     // Marcar como activo en la BD

@@ -287,11 +287,10 @@ namespace Application.ImportData
                                     if (persona != null)
                                     {
                                         System.Console.WriteLine($"[ACTIVACIÓN] ✓ Persona encontrada - DPI: {persona.DPI}");
-                                        var moodle = _moodle;
                                         var toolBox = new Application.Toolbox.ToolBoxHelper();
 
                                         System.Console.WriteLine($"[ACTIVACIÓN] Buscando usuario en Moodle por DPI: {persona.DPI}");
-                                        var searchUserByDpi = await moodle.searchUserByDpi(persona.DPI);
+                                        var searchUserByDpi = await _moodle.searchUserByDpi(persona.DPI);
                                         System.Console.WriteLine($"[ACTIVACIÓN] Resultado de búsqueda en Moodle: {searchUserByDpi}");
 
                                         var idUser = toolBox.getIdUser(searchUserByDpi);
@@ -302,7 +301,7 @@ namespace Application.ImportData
                                             System.Console.WriteLine($"[ACTIVACIÓN] ✓ Usuario encontrado en Moodle, procediendo a activar...");
                                             System.Console.WriteLine($"[ACTIVACIÓN] Parámetros: UserID={idUser}, CourseID={inscription.CATEdicionesId}, Suspend=false");
 
-                                            var activationResult = await moodle.setSuspendEnrollment(idUser.ToString(), inscription.CATEdicionesId.ToString(), false);
+                                            var activationResult = await _moodle.setSuspendEnrollment(idUser.ToString(), inscription.CATEdicionesId.ToString(), false);
                                             System.Console.WriteLine($"[ACTIVACIÓN] Resultado de activación: {activationResult}");
 
                                             inscription.Activo = true;

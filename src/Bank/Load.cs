@@ -171,8 +171,7 @@ namespace Application.Bank
 
                 for (int i = 1; i < excelSheets[0].Rows.Count; i++)
                 {
-                    dateActual = i;
-                    dateActual++;
+                    dateActual = i + 1;
                     fechaString = Convert.ToString(excelSheets[0].Rows[i][2]);
                     var nit = Convert.ToString(excelSheets[0].Rows[i][5]);
                     var dpi = Convert.ToString(excelSheets[0].Rows[i][6]);
@@ -267,8 +266,7 @@ namespace Application.Bank
 
                     for (int j = dateActual; j < excelSheets[0].Rows.Count; j++)
                     {
-                        countF = j;
-                        countF++;
+                        countF = j + 1;
                         if (nit == Convert.ToString(excelSheets[0].Rows[j][5]) && dpi == Convert.ToString(excelSheets[0].Rows[j][6]) && fechaString == Convert.ToString(excelSheets[0].Rows[j][2]) && boleta != Convert.ToString(excelSheets[0].Rows[j][3]))
                         {
                             filasConError.Add(dateActual);

@@ -78,8 +78,7 @@ namespace Application.CATCurso
                 //variables de estilo
                 PdfFont plain = PdfFontFactory.CreateFont(StandardFonts.HELVETICA);
                 PdfFont bold = PdfFontFactory.CreateFont(StandardFonts.HELVETICA_BOLD);
-                DeviceRgb darkBlue = new DeviceRgb(25, 75, 150);
-                Color headerColor = darkBlue;
+                Color headerColor = new DeviceRgb(25, 75, 150);
                 Color zebraColor = new DeviceRgb(245, 245, 245);
 
                 using MemoryStream ms = new MemoryStream();

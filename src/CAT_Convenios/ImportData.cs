@@ -276,14 +276,12 @@ namespace Application.CAT_Convenios
                             var convenio = await _context.CATConvenios.Include(x => x.SGTEntidad).
                                 FirstOrDefaultAsync(x => x.CATEdicionesId == edicionId && x.CodigoInstitucional == codigoInstitucional, cancellationToken);
 
-                            int edicionIds = edicion != null ? edicion.Id : 0;
-                            var cuota = await _context.CCTPlanCuotas.FirstOrDefaultAsync(x => x.CATEdicionesId == edicionIds, cancellationToken);
+                            var cuota = await _context.CCTPlanCuotas.FirstOrDefaultAsync(x => x.CATEdicionesId == edicionId, cancellationToken);
 
                             var userId = userQuery != null ? userQuery.Id : "none";
-                            int edicionIdss = edicion != null ? edicion.Id : 0;
                             // Las inscripciones de filas anteriores del archivo aún no están guardadas.
-                            var inscripcionExistente = _context.CATInscripciones.Local.FirstOrDefault(x => x.AppUserId == userId && x.CATEdicionesId == edicionIdss)
-                                ?? await _context.CATInscripciones.FirstOrDefaultAsync(x => x.AppUserId == userId && x.CATEdicionesId == edicionIdss, cancellationToken);
+                            var inscripcionExistente = _context.CATInscripciones.Local.FirstOrDefault(x => x.AppUserId == userId && x.CATEdicionesId == edicionId)
+                                ?? await _context.CATInscripciones.FirstOrDefaultAsync(x => x.AppUserId == userId && x.CATEdicionesId == edicionId, cancellationToken);
 
                             if (edicion == null)
                             {

@@ -75,15 +75,12 @@ namespace Application.CCTCuentas
             public async Task<Core.Result<List<ResponseBalance>> > Handle(Query request, CancellationToken cancellationToken)
             {
 
-                List<BalanceByType> balanceByTypeArray = new List<BalanceByType>();
                 List<BalanceDetalle> balanceByDetailArray = new List<BalanceDetalle>();
                 List<BalanceDetalle> detalleAhorro = new List<BalanceDetalle>();
                 List<BalanceDetalle> detallePrestamoTecnico = new List<BalanceDetalle>();
                 List<BalanceDetalle> detallePrestamoPersonal = new List<BalanceDetalle>();
                 List<BalanceDetalle> detallePrestamoVehiculo = new List<BalanceDetalle>();
                 List<ResponseBalance> incomeStatement = new List<ResponseBalance>();
-                int cont = 0;
-                int legth = 0;
                 decimal valorChequera = 0;
                 decimal valorCuentaAhorrro = 0;
                 decimal valorPrestamoTecnico = 0;

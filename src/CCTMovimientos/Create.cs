@@ -84,8 +84,6 @@ namespace Application.CCTMovimientos
                     return Response<Unit>.Fail(Unit.Value, "Cuenta no encontrada");
                 }
 
-                request.CCTMovimiento.Fecha = request.CCTMovimiento.Fecha;
-                
                 request.CCTMovimiento.UsuarioRegistro = Responsable.Id;
                 request.CCTMovimiento.FechaRegistro = DateLocale;
                 request.CCTMovimiento.FechaAnulado = null;

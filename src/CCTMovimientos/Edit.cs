@@ -39,7 +39,6 @@ namespace Application.CCTMovimientos
             public async Task<Result<Unit>> Handle(Command request, CancellationToken cancellationToken)
             {
                  CCTCuenta AccountData = await _context.CCTCuenta.FindAsync(request.CCTMovimiento.IdCliente, request.CCTMovimiento.Cuenta);
-                Result<Unit> a;
                 if (AccountData != null)
                 {
                     CCTTiposDeTransaccion TransactionType = await _context.CCTTiposDeTransaccion.FindAsync(request.CCTMovimiento.CodigoTipoTransaccion);
@@ -77,9 +76,8 @@ namespace Application.CCTMovimientos
                 }
                 else
                 {
-                    a= Result<Unit>.Failure("No se ha encontrado una cuenta relacionada al movimiento indicado.");
+                    return Result<Unit>.Failure("No se ha encontrado una cuenta relacionada al movimiento indicado.");
                 }
-                return a;
             }
         }
     }

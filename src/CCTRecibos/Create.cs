@@ -138,15 +138,13 @@ namespace Application.CCTRecibos
 
                 int maximoRecibo = nuevoRecibo.Id_Recibo;
 
-                CCTRecibo MiRecibo = await _context.CCTRecibo.FirstOrDefaultAsync(x => x.Id_Recibo == maximoRecibo);
-
                 var url = String.Format("https://files.example/files/{0}/{1}/{2}.pdf", persona?.DPI ?? user.DPI, request.DtoCCTRecibos.Cuenta,  maximoRecibo);
                 var path = helper.generateQRCode(url);
                 var imageArray = System.IO.File.ReadAllBytes(path);
                 var result = Convert.ToBase64String(imageArray);
 
                 request.DtoCCTRecibos.CodigoQR = result;
-                MiRecibo.CodigoQR = request.DtoCCTRecibos.CodigoQR;
+                nuevoRecibo.CodigoQR = request.DtoCCTRecibos.CodigoQR;
 
 
                 CCTMovimiento MiMov = new CCTMovimiento
@@ -250,7 +248,7 @@ namespace Application.CCTRecibos
                     Console.WriteLine($"[TARJETA-ACTIVACIÓN] Stack trace: {ex.StackTrace}");
                 }
 
-                return Result<CCTRecibo>.Success(MiRecibo);
+                return Result<CCTRecibo>.Success(nuevoRecibo);
             }
         }
     }

@@ -169,7 +169,7 @@ namespace Application.ImportData
                             {
                                 IdCliente = user.Id,
                                 Cuenta = cuenta,
-                                CodigoTipoCuenta = (int)Convert.ToInt16(excelSheets[0].Rows[i][2]),
+                                CodigoTipoCuenta = Convert.ToInt16(excelSheets[0].Rows[i][2]),
                                 FechaApertura = now,
                                 SaldoInicial = Convert.ToDecimal(Convert.ToString(excelSheets[0].Rows[i][6])),
                                 SaldoActual = Convert.ToDecimal(Convert.ToString(excelSheets[0].Rows[i][6])),
@@ -210,14 +210,14 @@ namespace Application.ImportData
                         {
                             IdCliente = userData2.Id,
                             Cuenta = queryCuenta.Cuenta,
-                            CodigoTipoTransaccion = (int)Convert.ToInt16(Convert.ToString(excelSheets[0].Rows[i][3])),
-                            NumeroTransaccion = Convert.ToString(Convert.ToString(excelSheets[0].Rows[i][4])),
+                            CodigoTipoTransaccion = Convert.ToInt16(Convert.ToString(excelSheets[0].Rows[i][3])),
+                            NumeroTransaccion = Convert.ToString(excelSheets[0].Rows[i][4]),
                             Fecha = Convert.ToDateTime(Convert.ToString(excelSheets[0].Rows[i][5])),
                             Valor = Convert.ToDecimal(Convert.ToString(excelSheets[0].Rows[i][6])),
                             EstatusMovimiento = Convert.ToString(excelSheets[0].Rows[i][7]),
                             FechaRegistro = now,
                             UsuarioRegistro = userData.Id,
-                            NumeroDeDocumentoContable = (int)Convert.ToInt16(Convert.ToString(excelSheets[0].Rows[i][8])),
+                            NumeroDeDocumentoContable = Convert.ToInt16(Convert.ToString(excelSheets[0].Rows[i][8])),
                             TipoPago = 1
                         };
                         _context.CCTMovimiento.Add(movimientoCuenta);
@@ -255,7 +255,6 @@ namespace Application.ImportData
                     if (queryCuenta != null && numberTransaction != 1 && queryCCTMovimiento != null && !queryCCTMovimiento.Pagado)
                     {
                         System.Console.WriteLine($"[EXCEL] ✓ Condiciones cumplidas, procesando pago...");
-                        var amountToSave = (Convert.ToDecimal(queryCuenta.SaldoActual) + (amount * codigoTipoTransaccionSaldo));
                         queryCuenta.SaldoActual = setOperaciones.CalculateCurrentBalance(queryCuenta.SaldoActual, codigoTipoTransaccionSaldo, amount);
                         queryCCTMovimiento.Pagado = true;
                         loadedMovements++;

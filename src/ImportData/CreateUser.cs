@@ -63,7 +63,6 @@ namespace Application.ImportData
                 string helper = "null";
                 string response = "";
 
-                int age;
                 int row = 0;
                 int recordsCounter = 0;
                 ToolBoxHelper toolBox = new ToolBoxHelper();
@@ -88,8 +87,7 @@ namespace Application.ImportData
                 var finalPath = Path.Combine(path, fileName);
 
                 //Upload file
-                var filePath = finalPath;
-                using (var stream = new FileStream(filePath, FileMode.Create))
+                using (var stream = new FileStream(finalPath, FileMode.Create))
                 {
                     await request.File.CopyToAsync(stream);
                 }
@@ -143,8 +141,7 @@ namespace Application.ImportData
 
                 for (int i = 1; i < excelSheets[0].Rows.Count; i++)
                 {
-                    row = i;
-                    row = row + 1;
+                    row = i + 1;
 
                    userName = Convert.ToString(excelSheets[0].Rows[i][0]);
 
@@ -155,11 +152,8 @@ namespace Application.ImportData
                     string apellidos = Convert.ToString(excelSheets[0].Rows[i][3]);
 
                     bool validfechaNacimiento = DateTime.TryParse(Convert.ToString(excelSheets[0].Rows[i][4]), out var fechaNacimiento);
-                    bool isvalidAge = DateTime.TryParse(Convert.ToString(excelSheets[0].Rows[i][4]), out var fechaNacimiento2);
 
                     
-                    int.TryParse(Convert.ToString(excelSheets[0].Rows[i][17]), out age);
-
 
                     //Busca que exista el usuario en la tabla AspNetUsers
                     var user = _context.Users.Where(w=> w.UserName == userName).FirstOrDefault();

@@ -61,11 +61,11 @@ namespace Application.Bank
                 var headers = new string[14];
                 var excelSheets = new DataTable[2];
                 var fechaString = "";
-                DateTime datesTemp;
+                DateTime fechaBoleta;
                 string _boleta = "";
-                var dateValid = 0;
-                var dateActual = 0;
-                var countF = 0;
+                var boletasGuardadas = 0;
+                var filaActual = 0;
+                var otraFila = 0;
                 var correct = true;
                 var currentDateTime = DateTime.Now;
                 var montoConverted = 0.0M;
@@ -171,7 +171,7 @@ namespace Application.Bank
 
                 for (int i = 1; i < excelSheets[0].Rows.Count; i++)
                 {
-                    dateActual = i + 1;
+                    filaActual = i + 1;
                     fechaString = Convert.ToString(excelSheets[0].Rows[i][2]);
                     var nit = Convert.ToString(excelSheets[0].Rows[i][5]);
                     var dpi = Convert.ToString(excelSheets[0].Rows[i][6]);
@@ -184,19 +184,19 @@ namespace Application.Bank
                         "dd/MM/yyyy",
                         System.Globalization.CultureInfo.InvariantCulture,
                         System.Globalization.DateTimeStyles.None,
-                        out datesTemp
+                        out fechaBoleta
                     );
                     if (!validDate)
                     {
-                        validDate = DateTime.TryParse(fechaString, out datesTemp);
+                        validDate = DateTime.TryParse(fechaString, out fechaBoleta);
                     }
 
 
                     if (!toolBox.NitValidator(nit) && !toolBox.DpiValidator(dpi))
                     {
-                        filasConError.Add(dateActual);
+                        filasConError.Add(filaActual);
                         error = true;
-                        errorLog = $"Ocurrio un error con el numero de nit {nit} y dpi {dpi} en la fila {dateActual}";
+                        errorLog = $"Ocurrio un error con el numero de nit {nit} y dpi {dpi} en la fila {filaActual}";
                         listaRst.Add(new Response
                         {
                             Information = errorLog
@@ -204,9 +204,9 @@ namespace Application.Bank
                     }
                     if (!validDate)
                     {
-                        filasConError.Add(dateActual);
+                        filasConError.Add(filaActual);
                         error = true;
-                        errorLog = $"Ocurrio un error con fecha {fechaString} en la fila el formato debe de ser dd/MM/yyyy {dateActual}";
+                        errorLog = $"Ocurrio un error con fecha {fechaString} en la fila el formato debe de ser dd/MM/yyyy {filaActual}";
                         listaRst.Add(new Response
                         {
                             Information = errorLog
@@ -214,9 +214,9 @@ namespace Application.Bank
                     }
                     if (!toolBox.NitValidator(nit))
                     {
-                        filasConError.Add(dateActual);
+                        filasConError.Add(filaActual);
                         error = true;
-                        errorLog = $"Ocurrio un error con el numero de nit {nit} en la fila {dateActual}";
+                        errorLog = $"Ocurrio un error con el numero de nit {nit} en la fila {filaActual}";
                         listaRst.Add(new Response
                         {
                             Information = errorLog
@@ -224,9 +224,9 @@ namespace Application.Bank
                     }
                     if (!toolBox.DpiValidator(dpi))
                     {
-                        filasConError.Add(dateActual);
+                        filasConError.Add(filaActual);
                         error = true;
-                        errorLog = $"Ocurrio un error con el numero de dpi {dpi} en la fila {dateActual}";
+                        errorLog = $"Ocurrio un error con el numero de dpi {dpi} en la fila {filaActual}";
                         listaRst.Add(new Response
                         {
                             Information = errorLog
@@ -234,9 +234,9 @@ namespace Application.Bank
                     }
                     if (!correct)
                     {
-                        filasConError.Add(dateActual);
+                        filasConError.Add(filaActual);
                         error = true;
-                        errorLog = $"Ocurrio un error con el monto {Convert.ToString(excelSheets[0].Rows[i][7])} en la fila {dateActual}";
+                        errorLog = $"Ocurrio un error con el monto {Convert.ToString(excelSheets[0].Rows[i][7])} en la fila {filaActual}";
                         listaRst.Add(new Response
                         {
                             Information = errorLog
@@ -244,7 +244,7 @@ namespace Application.Bank
                     }
                     if (!setQuerys.findUser(nit, dpi))
                     {
-                        filasConError.Add(dateActual);
+                        filasConError.Add(filaActual);
                         error = true;
                         errorLog = $"No se encontro informacion asociada a la persona {Convert.ToString(excelSheets[0].Rows[i][8])}";
                         listaRst.Add(new Response
@@ -253,9 +253,9 @@ namespace Application.Bank
                         });
                     }
                     if(validBoleta != null){
-                        filasConError.Add(dateActual);
+                        filasConError.Add(filaActual);
                         error = true;
-                        errorLog = $"Ya se encuentra un movimiento cargado para la persona {Convert.ToString(excelSheets[0].Rows[i][8])} en la fila {dateActual}";
+                        errorLog = $"Ya se encuentra un movimiento cargado para la persona {Convert.ToString(excelSheets[0].Rows[i][8])} en la fila {filaActual}";
                         listaRst.Add(new Response
                         {
                             Information = errorLog
@@ -264,14 +264,14 @@ namespace Application.Bank
 
 
 
-                    for (int j = dateActual; j < excelSheets[0].Rows.Count; j++)
+                    for (int j = filaActual; j < excelSheets[0].Rows.Count; j++)
                     {
-                        countF = j + 1;
+                        otraFila = j + 1;
                         if (nit == Convert.ToString(excelSheets[0].Rows[j][5]) && dpi == Convert.ToString(excelSheets[0].Rows[j][6]) && fechaString == Convert.ToString(excelSheets[0].Rows[j][2]) && boleta != Convert.ToString(excelSheets[0].Rows[j][3]))
                         {
-                            filasConError.Add(dateActual);
+                            filasConError.Add(filaActual);
                             error = true;
-                            errorLog = $"La persona {Convert.ToString(excelSheets[0].Rows[i][8])} esta realizando dos pagos el mismo dia en la fila {countF}";
+                            errorLog = $"La persona {Convert.ToString(excelSheets[0].Rows[i][8])} esta realizando dos pagos el mismo dia en la fila {otraFila}";
                             listaRst.Add(new Response
                             {
                                 Information = errorLog
@@ -284,7 +284,7 @@ namespace Application.Bank
 
                         Descripcion = Convert.ToString(excelSheets[0].Rows[i][0]),
                         Agencia = Convert.ToString(excelSheets[0].Rows[i][1]),
-                        Fecha = datesTemp,
+                        Fecha = fechaBoleta,
                         Boleta = boleta.Replace("-", ""),
                         CodigoCapacitacion = Convert.ToString(excelSheets[0].Rows[i][4]),
                         NitEstudiante = nit,
@@ -306,7 +306,7 @@ namespace Application.Bank
                     {
                         if (await _context.SaveChangesAsync() > 0)
                         {
-                            dateValid++;
+                            boletasGuardadas++;
                         }
                         error = false;
                         errorLog = "";
@@ -316,7 +316,7 @@ namespace Application.Bank
 
                         listaRst.Add(new Response
                         {
-                            Information = $"Ocurrio un error al guardar la informacion revisa que el formato de los datos sea el correcto el ultimo registro fue en la fila {dateActual}"
+                            Information = $"Ocurrio un error al guardar la informacion revisa que el formato de los datos sea el correcto el ultimo registro fue en la fila {filaActual}"
                         });
                        return Result<List<Response>>.Success(listaRst);
                     }

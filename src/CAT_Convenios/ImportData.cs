@@ -184,8 +184,8 @@ namespace Application.CAT_Convenios
 
 
                             var existingUser = await _context.Users.FirstOrDefaultAsync(w => w.UserName == userName, cancellationToken);
-                            string helperId = existingUser != null ? existingUser.Id : "null";
-                            var existingUserData = await _context.SGPersona.FirstOrDefaultAsync(w => w.AppUserId == helperId, cancellationToken);
+                            string existingUserId = existingUser != null ? existingUser.Id : "null";
+                            var existingUserData = await _context.SGPersona.FirstOrDefaultAsync(w => w.AppUserId == existingUserId, cancellationToken);
 
 
                             if (existingUser == null && existingUserData == null)
@@ -322,10 +322,10 @@ namespace Application.CAT_Convenios
 
 
 
-                            double auxMonto = (double)convenio.Monto * ((double)convenio.Descuento / 100);
-                            double montoExoneracion = ((double)convenio.Monto - auxMonto) / convenio.Participantes;
+                            double montoDescuento = (double)convenio.Monto * ((double)convenio.Descuento / 100);
+                            double montoExoneracion = ((double)convenio.Monto - montoDescuento) / convenio.Participantes;
 
-                            CATInscripciones newUser = new CATInscripciones
+                            CATInscripciones newInscripcion = new CATInscripciones
                             {
                                 AppUserId = userQuery.Id,
                                 CATEdicionesId = edicion.Id,
@@ -336,7 +336,7 @@ namespace Application.CAT_Convenios
                             };
 
                             edicion.CupoActual += 1;
-                            _context.CATInscripciones.Add(newUser);
+                            _context.CATInscripciones.Add(newInscripcion);
 
                             var account = new CCTCuenta
                             {
@@ -373,24 +373,24 @@ namespace Application.CAT_Convenios
                                 FirstOrDefaultAsync(x => x.AppUserId == userQuery.Id, cancellationToken);
                             if (userData != null)
                             {
-                                int localUserId = _toolBox.getIdUser(await _moodle.searchUserByDpi(userData.DPI));
-                                if (localUserId <= 0)
+                                int moodleUserId = _toolBox.getIdUser(await _moodle.searchUserByDpi(userData.DPI));
+                                if (moodleUserId <= 0)
                                 {
                                     await _moodle.CreateMoodleUser(userData);
                                     await Task.Delay(2500);
-                                    localUserId = _toolBox.getIdUser(await _moodle.searchUserByDpi(userData.DPI));
+                                    moodleUserId = _toolBox.getIdUser(await _moodle.searchUserByDpi(userData.DPI));
 
                                 }
-                                if (localUserId > 0)
+                                if (moodleUserId > 0)
                                 {
-                                    bool validFechaNacimiend = false;
+                                    bool enrolled = false;
                                     int attempts = 0;
                                     int maxAttempts = 3;
-                                    while (!validFechaNacimiend && attempts < maxAttempts)
+                                    while (!enrolled && attempts < maxAttempts)
                                     {
                                         try
                                         {
-                                            var enrollResult = await _moodle.enrollStudentToCourse("5", localUserId.ToString(), edicion.Id.ToString(), false);
+                                            var enrollResult = await _moodle.enrollStudentToCourse("5", moodleUserId.ToString(), edicion.Id.ToString(), false);
                                             if (enrollResult.StartsWith("Error") || enrollResult.Contains("exception"))
                                             {
                                                 throw new Exception(enrollResult);
@@ -398,18 +398,18 @@ namespace Application.CAT_Convenios
 
                                             if(await _context.CATCertificacionSolicitudes.AnyAsync(x => x.AppUserId == userQuery.Id && x.CATCursosId == edicion.CATCursosId && x.Estado == 1))
                                             {
-                                                await _moodle.UpdateUserCustomField(localUserId.ToString(), "codigocert", "cc");
+                                                await _moodle.UpdateUserCustomField(moodleUserId.ToString(), "codigocert", "cc");
                                             }
                                             else
                                             {
                                                 if (!convenio.Certificacion)
                                                 {
-                                                    await _moodle.UpdateUserCustomField(localUserId.ToString(), "codigocert", "sc");
+                                                    await _moodle.UpdateUserCustomField(moodleUserId.ToString(), "codigocert", "sc");
 
                                                 }
                                             }
                                             
-                                            validFechaNacimiend = true;
+                                            enrolled = true;
                                         }
                                         catch (Exception)
                                         {
@@ -420,7 +420,7 @@ namespace Application.CAT_Convenios
                                             }
                                         }
                                     }
-                                    if (!validFechaNacimiend)
+                                    if (!enrolled)
                                     {
                                         response.Add(new ResponseDto { Information = $"Error: No se pudo matricular en Moodle a la persona de la fila {currentRow}" });
                                     }

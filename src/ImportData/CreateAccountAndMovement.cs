@@ -71,7 +71,7 @@ namespace Application.ImportData
                 DataTable[] excelSheets = new DataTable[10];
                 var now = DateTime.Now;
                 var response = new List<Response>();
-                String helper = "null";
+                String userId = "null";
                 string cuenta = "";
                 int codigoTipoTransaccionSaldo = 0;
                 SetQuerys setQuerys = new SetQuerys(_context);
@@ -157,10 +157,10 @@ namespace Application.ImportData
 
                     var user = _context.User.Where(x => x.UserName == userName).FirstOrDefault();
 
-                    helper = user != null ? user.Id : "";
+                    userId = user != null ? user.Id : "";
 
                     // Buscar cuenta del cliente
-                    var getCuenta = _context.CCTCuenta.Where(x => x.IdCliente == helper).Where(x => x.Cuenta == cuenta).FirstOrDefault();
+                    var getCuenta = _context.CCTCuenta.Where(x => x.IdCliente == userId).Where(x => x.Cuenta == cuenta).FirstOrDefault();
                     if (getCuenta == null && user != null)
                     {
                         if (Convert.ToInt32(excelSheets[0].Rows[i][3]) == 1)
@@ -233,8 +233,8 @@ namespace Application.ImportData
                     string accountNumber = Convert.ToString(excelSheets[0].Rows[i][1]);
                     decimal amount = Convert.ToDecimal(excelSheets[0].Rows[i][6]);
                     int numberTransaction = Convert.ToInt32(excelSheets[0].Rows[i][3]);
-                    var userId = _context.User.Where(x => x.UserName == userName).FirstOrDefault(); helper = userId == null ? "None" : userId.Id;
-                    var queryCuenta = _context.CCTCuenta.Where(x => x.Cuenta == accountNumber).Where(x => x.IdCliente == helper).FirstOrDefault();
+                    var user = _context.User.Where(x => x.UserName == userName).FirstOrDefault(); userId = user == null ? "None" : user.Id;
+                    var queryCuenta = _context.CCTCuenta.Where(x => x.Cuenta == accountNumber).Where(x => x.IdCliente == userId).FirstOrDefault();
                     string numeroTransaccion = Convert.ToString(excelSheets[0].Rows[i][4]);
                     var queryCCTMovimiento = _context.CCTMovimiento.Where(x => x.NumeroTransaccion == numeroTransaccion).FirstOrDefault();
                     //aqui se hace el movimiento
@@ -272,7 +272,7 @@ namespace Application.ImportData
                                 // Buscar inscripción por usuario y cuenta
                                 var inscription = await _context.CATInscripciones
                                     .Include(x => x.CATEdiciones)
-                                    .FirstOrDefaultAsync(x => x.AppUserId == userId.Id
+                                    .FirstOrDefaultAsync(x => x.AppUserId == user.Id
                                         && x.CATEdiciones.CodigoCuenta == queryCuenta.Cuenta
                                         && x.Estado == 1);
 
@@ -281,7 +281,7 @@ namespace Application.ImportData
                                     System.Console.WriteLine($"[ACTIVACIÓN] ✓ Inscripción encontrada - ID: {inscription.Id}, EdiciónID: {inscription.CATEdicionesId}");
 
                                     // Buscar persona por AppUserId
-                                    var persona = await _context.SGPersona.FirstOrDefaultAsync(x => x.AppUserId == userId.Id);
+                                    var persona = await _context.SGPersona.FirstOrDefaultAsync(x => x.AppUserId == user.Id);
 
                                     if (persona != null)
                                     {
@@ -315,12 +315,12 @@ namespace Application.ImportData
                                     }
                                     else
                                     {
-                                        System.Console.WriteLine($"[ACTIVACIÓN] ✗ Persona NO encontrada en SGPersona para UserID: {userId.Id}");
+                                        System.Console.WriteLine($"[ACTIVACIÓN] ✗ Persona NO encontrada en SGPersona para UserID: {user.Id}");
                                     }
                                 }
                                 else
                                 {
-                                    System.Console.WriteLine($"[ACTIVACIÓN] ✗ Inscripción NO encontrada para UserID: {userId.Id}, Cuenta: {queryCuenta.Cuenta}");
+                                    System.Console.WriteLine($"[ACTIVACIÓN] ✗ Inscripción NO encontrada para UserID: {user.Id}, Cuenta: {queryCuenta.Cuenta}");
                                 }
                             }
                             else

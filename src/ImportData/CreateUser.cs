@@ -55,12 +55,12 @@ namespace Application.ImportData
                 string userName;
 
                 IExcelDataReader reader = null;
-                DataSet GetData = new DataSet();
+                DataSet dataSet = new DataSet();
                 string[] firstRow = new string[42];
 
                 DataTable[] excelSheets = new DataTable[10];
 
-                string helper = "null";
+                string userId = "null";
                 string response = "";
 
                 int row = 0;
@@ -113,13 +113,13 @@ namespace Application.ImportData
 
 
                     
-                GetData = reader.AsDataSet();
+                dataSet = reader.AsDataSet();
                 reader.Close();
 
 
-                for (int i = 0; i < GetData.Tables.Count && i < excelSheets.Length; i++)
+                for (int i = 0; i < dataSet.Tables.Count && i < excelSheets.Length; i++)
                 {
-                    excelSheets[i] = GetData.Tables[i];
+                    excelSheets[i] = dataSet.Tables[i];
                 }
 
             
@@ -160,15 +160,15 @@ namespace Application.ImportData
 
                     if (user != null)
                     {
-                        helper = user.Id;
+                        userId = user.Id;
                     }
                     else
                     {
-                        helper = "null";
+                        userId = "null";
                     }
 
                     //Busca la persona del usuario en la tabla de personas
-                    var userDPI = _context.SGPersona.Where(w=>w.AppUserId == helper).FirstOrDefault();
+                    var persona = _context.SGPersona.Where(w=>w.AppUserId == userId).FirstOrDefault();
 
                     if (!toolBox.DpiValidator(dpi) && !toolBox.NitValidator(nit))
                     {
@@ -188,22 +188,22 @@ namespace Application.ImportData
                         continue;
                     }
 
-                    if( user == null && userDPI == null)
+                    if( user == null && persona == null)
                     {
                    
-                        var newPerson = new AppUser
+                        var newUser = new AppUser
                         {
                             DisplayName = nombres + " " + apellidos,
                             UserName = userName,
                             Email = Convert.ToString(excelSheets[0].Rows[i][41])                    
                         };
-                        var createdUserId = newPerson.Id;
+                        var createdUserId = newUser.Id;
 
-                        var result = await _userManager.CreateAsync(newPerson, AppSettings.Current.DefaultPassword);
+                        var result = await _userManager.CreateAsync(newUser, AppSettings.Current.DefaultPassword);
 
                         if (result.Succeeded)
                         {
-                            CreateUserObject(newPerson);
+                            CreateUserObject(newUser);
                         }
                         else
                         {
@@ -213,7 +213,7 @@ namespace Application.ImportData
 
                         try
                         {
-                            var newPerson2 = new SGPersona
+                            var newPersona = new SGPersona
                             {
                                 AppUserId = createdUserId,
                                 DPI = dpi,
@@ -243,9 +243,9 @@ namespace Application.ImportData
                                 isMigratedUser = true
                             };
 
-                            _context.SGPersona.Add(newPerson2);
+                            _context.SGPersona.Add(newPersona);
                             var results = _context.SaveChanges() > 0;
-                            _context.Entry(newPerson2).State = EntityState.Detached;
+                            _context.Entry(newPersona).State = EntityState.Detached;
                             if (!results)
                             {
                                 response += string.Format("Error al crear datos de cuenta en la fila {0}", row);

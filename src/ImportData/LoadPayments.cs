@@ -160,10 +160,10 @@ namespace Application.ImportData
                                     dataTable.Columns.Add(string.IsNullOrWhiteSpace(columnName) ? Guid.NewGuid().ToString() : columnName);
                                 }
 
-                                for (int table1 = 1; table1 < table.Rows.Count; table1++)
+                                for (int rowIndex = 1; rowIndex < table.Rows.Count; rowIndex++)
                                 {
 
-                                    var row = table.Rows[table1];
+                                    var row = table.Rows[rowIndex];
                                     dataTable.Rows.Add(row.ItemArray);
 
                                 }

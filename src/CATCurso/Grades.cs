@@ -40,14 +40,14 @@ namespace Application.CATCurso
             }
             public async Task<Result<List<GradesJson>>> Handle(Query request, CancellationToken cancellationToken)
             {
-                var b = new SetOperaciones(_context, _userAccessor);
+                var setOperaciones = new SetOperaciones(_context, _userAccessor);
                 var helper = new ToolBoxHelper();
                 var jsonResponse = new List<GradesJson>();
                 // Ids are assigned in Moodle's grade order starting at 1. They exist only to order
                 // and key this response.
                 int counter = 1;
 
-                AppUser activeSession = b.userHasActiveSession();
+                AppUser activeSession = setOperaciones.userHasActiveSession();
                 if (activeSession == null)
                 {
                     return Result<List<GradesJson>>.Failure("Debe de tener una sesión activa para realizar esta acción");

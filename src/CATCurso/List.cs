@@ -39,7 +39,7 @@ namespace Application.CATCurso
             {
                 // The includes sit on the base query, so they still apply after the optional
                 // filter narrows it.
-                var CATCursos = _context.CATCursos
+                var cursos = _context.CATCursos
                 .Include(x => x.Edicion)
                 .Include(x => x.AreaFormacion)
                 .AsQueryable();
@@ -47,10 +47,10 @@ namespace Application.CATCurso
                 // Null or empty TypeMod means no mode filter, so every course is paged.
                 if (!String.IsNullOrEmpty(request.TypeMod))
                 {
-                    CATCursos = CATCursos.Where(c => c.Modalidad == request.TypeMod);
+                    cursos = cursos.Where(c => c.Modalidad == request.TypeMod);
                 }
 
-                PagedList<CATCursos> data = await CATCursos.ToPagedListAsync(request.PageNumber, request.Size, cancellationToken);
+                PagedList<CATCursos> data = await cursos.ToPagedListAsync(request.PageNumber, request.Size, cancellationToken);
 
                 PaginationDto<CATCursos> paginate = new()
                 {

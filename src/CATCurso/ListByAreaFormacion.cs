@@ -75,7 +75,7 @@ namespace Application.CATCurso
                                            join b in _context.SGPersona on a.SGPersonaId equals b.AppUserId
                                            where a.CATEdicionesId == y.Id
                                            select b;
-                        var catedraticos = Catedraticos.FirstOrDefault<SGPersona>();
+                        var catedratico = Catedraticos.FirstOrDefault<SGPersona>();
 
                         LstCourseEditions Obj = new()
                         {
@@ -96,7 +96,7 @@ namespace Application.CATCurso
                             is_active = y.is_active,
                             QtyEnrollments = _context.CATInscripciones.Where(w => w.CATEdicionesId == y.Id).Count(),
                             InCourse = y.FechaDeFinalizacionDuracion >= DateTime.Now ? true : false,
-                            Catedratico = catedraticos == null ? String.Empty : $"{catedraticos.Nombres} {catedraticos.Apellidos}"
+                            Catedratico = catedratico == null ? String.Empty : $"{catedratico.Nombres} {catedratico.Apellidos}"
                         };
                         lcEditions.Add(Obj);
                     });

@@ -82,9 +82,9 @@ namespace Application.CCTCuentas
                 List<BalanceDetalle> detallePrestamoVehiculo = new List<BalanceDetalle>();
                 List<ResponseBalance> incomeStatement = new List<ResponseBalance>();
                 decimal valorChequera = 0;
-                decimal valorCuentaAhorrro = 0;
+                decimal valorCuentaAhorro = 0;
                 decimal valorPrestamoTecnico = 0;
-                decimal valorprestamoPersonal = 0;
+                decimal valorPrestamoPersonal = 0;
                 decimal valorPrestamoVehiculo = 0;
 
                 // This is an inner join on DPI = IdCliente, so users without accounts and accounts
@@ -135,7 +135,7 @@ namespace Application.CCTCuentas
                             Descripcion = item.Descripcion
 
                         });
-                        valorCuentaAhorrro = valorCuentaAhorrro + 1;
+                        valorCuentaAhorro = valorCuentaAhorro + 1;
                     }
                     if (item.TipoDeCuenta == "PRTEQ" && item.Debito != null && item.Debito > 0)
                     {
@@ -161,7 +161,7 @@ namespace Application.CCTCuentas
                             Descripcion = item.Descripcion
 
                         });
-                        valorprestamoPersonal = valorprestamoPersonal + 1;
+                        valorPrestamoPersonal = valorPrestamoPersonal + 1;
                     }
                     if (item.TipoDeCuenta == "PRTVE" && item.Debito != null && item.Debito > 0)
                     {
@@ -211,7 +211,7 @@ namespace Application.CCTCuentas
                 {
                     Fecha = DateTime.Now.ToShortDateString(),
                     Hora = DateTime.Now.ToShortTimeString(),
-                    NumeroDeRegistros = Convert.ToInt32(valorCuentaAhorrro),
+                    NumeroDeRegistros = Convert.ToInt32(valorCuentaAhorro),
                     SaldoTotalDebito = 0,
                     SaldoTotalCredito = 0,
                     BalancesByType = new List<BalanceByType>()
@@ -220,7 +220,7 @@ namespace Application.CCTCuentas
                 {
                     Fecha = DateTime.Now.ToShortDateString(),
                     Hora = DateTime.Now.ToShortTimeString(),
-                    NumeroDeRegistros = Convert.ToInt32(valorprestamoPersonal),
+                    NumeroDeRegistros = Convert.ToInt32(valorPrestamoPersonal),
                     SaldoTotalDebito = 0,
                     SaldoTotalCredito = 0,
                     BalancesByType = new List<BalanceByType>()

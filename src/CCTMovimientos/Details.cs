@@ -29,17 +29,17 @@ namespace Application.CCTMovimientos
 
         public class Handler : IRequestHandler<Query, Result<CCTMovimiento>>
         {
-            private readonly DataContext _content;
+            private readonly DataContext _context;
             private readonly IMapper _mapper;
-            public Handler(DataContext content,IMapper mapper)
+            public Handler(DataContext context,IMapper mapper)
             {
                 _mapper = mapper;
-                _content = content;
+                _context = context;
             }
             public async Task<Result<CCTMovimiento>> Handle(Query request, CancellationToken cancellationToken)
             {
 
-                return Result<CCTMovimiento>.Success(await _content.CCTMovimiento.ProjectTo<CCTMovimiento>(_mapper.ConfigurationProvider).FirstOrDefaultAsync(x => x.IdCliente == request.IdCliente && x.Cuenta == request.Cuenta && x.CodigoTipoTransaccion == request.CodigoTipoTransaccion && x.NumeroTransaccion == request.NumeroTransaccion && x.Fecha == request.Fecha));
+                return Result<CCTMovimiento>.Success(await _context.CCTMovimiento.ProjectTo<CCTMovimiento>(_mapper.ConfigurationProvider).FirstOrDefaultAsync(x => x.IdCliente == request.IdCliente && x.Cuenta == request.Cuenta && x.CodigoTipoTransaccion == request.CodigoTipoTransaccion && x.NumeroTransaccion == request.NumeroTransaccion && x.Fecha == request.Fecha));
             }
         }
     }

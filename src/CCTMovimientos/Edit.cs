@@ -64,9 +64,9 @@ namespace Application.CCTMovimientos
 
                     try
                     {
-                        var Result = await _context.SaveChangesAsync(CancellationToken.None);
+                        var result = await _context.SaveChangesAsync(CancellationToken.None);
 
-                        return Result <= 0 ? Result<Unit>.Failure("Error al actualizar datos del movimiento") : Result<Unit>.Success(Unit.Value);
+                        return result <= 0 ? Result<Unit>.Failure("Error al actualizar datos del movimiento") : Result<Unit>.Success(Unit.Value);
                     }
                     catch (System.Exception err)
                     {

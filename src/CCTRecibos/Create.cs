@@ -136,9 +136,9 @@ namespace Application.CCTRecibos
                 if (!result2) return Result<CCTRecibo>.Failure("Error al crear datos del tipo de cuenta");
 
 
-                int maximoRecibo = nuevoRecibo.Id_Recibo;
+                int idRecibo = nuevoRecibo.Id_Recibo;
 
-                var url = String.Format("https://files.example/files/{0}/{1}/{2}.pdf", persona?.DPI ?? user.DPI, request.DtoCCTRecibos.Cuenta,  maximoRecibo);
+                var url = String.Format("https://files.example/files/{0}/{1}/{2}.pdf", persona?.DPI ?? user.DPI, request.DtoCCTRecibos.Cuenta,  idRecibo);
                 var path = helper.generateQRCode(url);
                 var imageArray = System.IO.File.ReadAllBytes(path);
                 var result = Convert.ToBase64String(imageArray);
@@ -158,7 +158,7 @@ namespace Application.CCTRecibos
                     EstatusMovimiento ="AC",
                     UsuarioRegistro= request.DtoCCTRecibos.IdCliente,
                     FechaRegistro= DateTime.Now,
-                    NumeroDeDocumentoContable = maximoRecibo,
+                    NumeroDeDocumentoContable = idRecibo,
                     Pagado =true,
                     TipoPago = 2
                 };

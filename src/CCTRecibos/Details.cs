@@ -20,17 +20,17 @@ namespace Application.CCTRecibos
 
         public class Handler : IRequestHandler<Query, Result<CCTRecibo>>
         {
-            private readonly DataContext _content;
+            private readonly DataContext _context;
             private readonly IMapper _mapper;
-            public Handler(DataContext content, IMapper mapper)
+            public Handler(DataContext context, IMapper mapper)
             {
                 _mapper = mapper;
-                _content = content;
+                _context = context;
             }
 
             public async Task<Result<CCTRecibo>> Handle(Query request, CancellationToken cancellationToken)
             {
-                return Result<CCTRecibo>.Success(await _content.CCTRecibo.ProjectTo<CCTRecibo>(_mapper.ConfigurationProvider).FirstOrDefaultAsync(x => x.Id_Recibo == request.Id_Recibo));
+                return Result<CCTRecibo>.Success(await _context.CCTRecibo.ProjectTo<CCTRecibo>(_mapper.ConfigurationProvider).FirstOrDefaultAsync(x => x.Id_Recibo == request.Id_Recibo));
             }
         }
     }

@@ -27,10 +27,10 @@ namespace Application.Fotos
             private readonly IFotoAccessor _fotoAccessor;
             private readonly IUserAccessor _userAccessor;
 
-            public Handler(DataContext context, IFotoAccessor fotoAccesor, IUserAccessor userAccessor)
+            public Handler(DataContext context, IFotoAccessor fotoAccessor, IUserAccessor userAccessor)
             {
                 _context = context;
-                _fotoAccessor = fotoAccesor;
+                _fotoAccessor = fotoAccessor;
                 _userAccessor = userAccessor;
             }
 

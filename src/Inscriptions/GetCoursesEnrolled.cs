@@ -47,7 +47,7 @@ namespace Application.Inscriptions
                         : "null" )).ToListAsync();
                 List<CATCursos> courses = new List<CATCursos>();
                 var course = new CATCursos();
-                var editions = new CATEdiciones();
+                var edition = new CATEdiciones();
                 if (inscriptions.Count() == 0)
                 {
                     return Result<List<CATCursos>>.Failure("No se encontrar cursos en donde el estudiante este inscrito");
@@ -55,12 +55,12 @@ namespace Application.Inscriptions
 
                 foreach (var item in inscriptions)
                 {
-                    // One pair of queries runs per enrolment; if the edition is missing, editions
+                    // One pair of queries runs per enrolment; if the edition is missing, edition
                     // is null and reading CATCursosId throws.
-                    editions = await _context.CATEdiciones.Where(x => x.Id == item.CATEdicionesId)
+                    edition = await _context.CATEdiciones.Where(x => x.Id == item.CATEdicionesId)
                         .FirstOrDefaultAsync();
                     
-                    course = await _context.CATCursos.Where(x => x.Id == editions.CATCursosId)
+                    course = await _context.CATCursos.Where(x => x.Id == edition.CATCursosId)
                         .FirstOrDefaultAsync();
                     
                     // A course is added once per enrolment, so it appears more than once if there

@@ -385,7 +385,7 @@ namespace Application.Bank
                                         var infoRst = await _context.CATInscripciones.Include(x => x.CATEdiciones)
                                                             .FirstOrDefaultAsync(x => x.AppUserId == item.IdCliente 
                                                                 && x.CATEdiciones.CodigoCuenta == item.Cuenta 
-                                                                && x.Estado == 1);
+                                                                && x.Estado == (int)ToolBoxEnums.InscripcionesEnum.Inscrito);
                                         
                                         if(infoRst != null && !infoRst.Activo){
                                             Console.WriteLine($"[BANCO-ACTIVACIÓN] ✓ Inscripción encontrada - ID: {infoRst.Id}, EdiciónID: {infoRst.CATEdicionesId}");

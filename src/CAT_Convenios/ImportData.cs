@@ -396,7 +396,7 @@ namespace Application.CAT_Convenios
                                                 throw new Exception(enrollResult);
                                             }
 
-                                            if(await _context.CATCertificacionSolicitudes.AnyAsync(x => x.AppUserId == userQuery.Id && x.CATCursosId == edicion.CATCursosId && x.Estado == 1))
+                                            if(await _context.CATCertificacionSolicitudes.AnyAsync(x => x.AppUserId == userQuery.Id && x.CATCursosId == edicion.CATCursosId && x.Estado == Domain.CATCertificacionSolicitud.Enum.Aprobada))
                                             {
                                                 await _moodle.UpdateUserCustomField(moodleUserId.ToString(), "codigocert", "cc");
                                             }

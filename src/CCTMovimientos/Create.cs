@@ -101,7 +101,7 @@ namespace Application.CCTMovimientos
                             .Include(x => x.CATEdiciones)
                             .FirstOrDefaultAsync(x => x.AppUserId == request.CCTMovimiento.IdCliente && 
                                                    x.CATEdiciones.CodigoCuenta == AccountData.Cuenta && 
-                                                   x.Estado == 1);
+                                                   x.Estado == (int)ToolBoxEnums.InscripcionesEnum.Inscrito);
 
                         if (inscription != null && !inscription.Activo)
                         {

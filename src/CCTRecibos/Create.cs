@@ -151,7 +151,7 @@ namespace Application.CCTRecibos
                 {
                     IdCliente = request.DtoCCTRecibos.IdCliente,
                     Cuenta = request.DtoCCTRecibos.Cuenta,
-                    CodigoTipoTransaccion =2,
+                    CodigoTipoTransaccion =(int)ToolBoxEnums.TipoMovimientoEnum.Descargo,
                     NumeroTransaccion = responseTc?.Body?.ReplyMessage?.MerchantReferenceCode,
                     Fecha = DateTime.Now,
                     Valor = request.DtoCCTRecibos.Monto,
@@ -181,7 +181,7 @@ namespace Application.CCTRecibos
                         // Buscar la inscripción del usuario
                         var inscription = await _context.CATInscripciones
                             .Include(x => x.CATEdiciones)
-                            .Where(x => x.AppUserId == request.DtoCCTRecibos.IdCliente && x.CATEdiciones.CodigoCuenta == request.DtoCCTRecibos.Cuenta && x.Estado == 1)                            
+                            .Where(x => x.AppUserId == request.DtoCCTRecibos.IdCliente && x.CATEdiciones.CodigoCuenta == request.DtoCCTRecibos.Cuenta && x.Estado == (int)ToolBoxEnums.InscripcionesEnum.Inscrito)                            
                             .FirstOrDefaultAsync();
 
                         if (inscription != null && !inscription.Activo)

@@ -163,7 +163,7 @@ namespace Application.ImportData
                     var getCuenta = _context.CCTCuenta.Where(x => x.IdCliente == userId).Where(x => x.Cuenta == cuenta).FirstOrDefault();
                     if (getCuenta == null && user != null)
                     {
-                        if (Convert.ToInt32(excelSheets[0].Rows[i][3]) == 1)
+                        if (Convert.ToInt32(excelSheets[0].Rows[i][3]) == (int)ToolBoxEnums.TipoMovimientoEnum.Cargo)
                         {
                             var cuentaData = new CCTCuenta
                             {
@@ -252,7 +252,7 @@ namespace Application.ImportData
                     System.Console.WriteLine($"[EXCEL] Procesando fila {i}: User={userName}, Cuenta={accountNumber}, TipoTrans={numberTransaction}, Monto={amount}");
                     System.Console.WriteLine($"[EXCEL] accountData!=null: {queryCuenta != null}, numberTransaction!=1: {numberTransaction != 1}, queryCCTMovimiento!=null: {queryCCTMovimiento != null}");
 
-                    if (queryCuenta != null && numberTransaction != 1 && queryCCTMovimiento != null && !queryCCTMovimiento.Pagado)
+                    if (queryCuenta != null && numberTransaction != (int)ToolBoxEnums.TipoMovimientoEnum.Cargo && queryCCTMovimiento != null && !queryCCTMovimiento.Pagado)
                     {
                         System.Console.WriteLine($"[EXCEL] ✓ Condiciones cumplidas, procesando pago...");
                         queryCuenta.SaldoActual = setOperaciones.CalculateCurrentBalance(queryCuenta.SaldoActual, codigoTipoTransaccionSaldo, amount);
@@ -274,7 +274,7 @@ namespace Application.ImportData
                                     .Include(x => x.CATEdiciones)
                                     .FirstOrDefaultAsync(x => x.AppUserId == user.Id
                                         && x.CATEdiciones.CodigoCuenta == queryCuenta.Cuenta
-                                        && x.Estado == 1);
+                                        && x.Estado == (int)ToolBoxEnums.InscripcionesEnum.Inscrito);
 
                                 if (inscription != null && !inscription.Activo)
                                 {

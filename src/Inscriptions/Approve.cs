@@ -127,7 +127,7 @@ namespace Application.Inscriptions
                         // obtener precio de apertura de cuenta
                         var price = await _context.CCTPlanCuotas.Where(x =>
                                 x.CATEdiciones.CATCursosId == inscription.CATEdiciones.CATCursosId &&
-                                x.CodigoTipoTransaccion == 1 && x.CATEdiciones.Year == now.Year)
+                                x.CodigoTipoTransaccion == (int)ToolBoxEnums.TipoMovimientoEnum.Cargo && x.CATEdiciones.Year == now.Year)
                             .FirstOrDefaultAsync(cancellationToken);
                         if (price == null)
                             return Result<Unit>.Failure("No se encontraron cuotas configuradas para inscripción");
@@ -143,7 +143,7 @@ namespace Application.Inscriptions
                     else
                     {
                         var exists = await _context.CCTPlanCuotas.Where(x =>
-                                x.CATEdiciones.Id == inscription.CATEdiciones.Id && x.CodigoTipoTransaccion == 1)
+                                x.CATEdiciones.Id == inscription.CATEdiciones.Id && x.CodigoTipoTransaccion == (int)ToolBoxEnums.TipoMovimientoEnum.Cargo)
                             .FirstOrDefaultAsync(cancellationToken);
                         if (exists == null)
                             return Result<Unit>.Failure(
@@ -175,7 +175,7 @@ namespace Application.Inscriptions
                     var operacionMovimiento = new SetOperaciones(_context, _userAccessor);
                     // The movement uses accountCuenta.Cuenta, which is already set before saving,
                     // so it does not depend on a database-generated key.
-                    operacionMovimiento.CreateMovement(inscription.AppUserId, accountCuenta.Cuenta, 1, amount,
+                    operacionMovimiento.CreateMovement(inscription.AppUserId, accountCuenta.Cuenta, (int)ToolBoxEnums.TipoMovimientoEnum.Cargo, amount,
                         Convert.ToString(course.CodigoCurso), 0, 0);
                     
                     

@@ -115,12 +115,11 @@ namespace Application.Inscriptions
                         bool isCert = await _context.CATCertificacionSolicitudes.AnyAsync(x =>
                             x.AppUserId == inscription.AppUserId &&
                             x.CATCursosId == inscription.CATEdiciones.CATCursosId &&
-                            x.Estado == 1, cancellationToken);
+                            x.Estado == Domain.CATCertificacionSolicitud.Enum.Aprobada, cancellationToken);
 
-                        // A pending or approved certification request (Estado 1) takes precedence
-                        // over the agreement. Otherwise the field is set to "sc" only for an
-                        // agreement without certification, and it is left unchanged in every other
-                        // case.
+                        // An approved certification request takes precedence over the agreement.
+                        // Otherwise the field is set to "sc" only for an agreement without
+                        // certification, and it is left unchanged in every other case.
                         if (isCert)
                         {
                             await _moodle.UpdateUserCustomField(moodleUserId.ToString(), "codigocert", "cc");

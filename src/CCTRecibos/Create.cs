@@ -132,8 +132,8 @@ namespace Application.CCTRecibos
                 var nuevoRecibo = _context.CCTRecibo.Add(new CCTRecibo { IdCliente = request.DtoCCTRecibos.IdCliente, Cuenta = request.DtoCCTRecibos.Cuenta, FechaEmision = helper.todayDate(), Monto = request.DtoCCTRecibos.Monto, Estado = request.DtoCCTRecibos.Estado, CodigoQR = request.DtoCCTRecibos.CodigoQR }).Entity;
 
 
-                var result2 = await _context.SaveChangesAsync() > 0;
-                if (!result2) return Result<CCTRecibo>.Failure("Error al crear datos del tipo de cuenta");
+                var success = await _context.SaveChangesAsync() > 0;
+                if (!success) return Result<CCTRecibo>.Failure("Error al crear datos del tipo de cuenta");
 
 
                 int idRecibo = nuevoRecibo.Id_Recibo;

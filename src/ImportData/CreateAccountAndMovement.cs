@@ -111,18 +111,18 @@ namespace Application.ImportData
                     await request.File.CopyToAsync(stream);
                 }
 
-                using FileStream stream2 = new FileStream(finalPath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 4096, FileOptions.DeleteOnClose);
+                using FileStream readStream = new FileStream(finalPath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 4096, FileOptions.DeleteOnClose);
 
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
                 if (request.File.FileName.EndsWith(".xls"))
                 {
-                    excelReader = ExcelReaderFactory.CreateBinaryReader(stream2);
+                    excelReader = ExcelReaderFactory.CreateBinaryReader(readStream);
                 }
 
                 if (request.File.FileName.EndsWith(".xlsx"))
                 {
-                    excelReader = ExcelReaderFactory.CreateOpenXmlReader(stream2);
+                    excelReader = ExcelReaderFactory.CreateOpenXmlReader(readStream);
                 }
                 result = excelReader.AsDataSet();
                 excelReader.Close();
@@ -194,21 +194,21 @@ namespace Application.ImportData
                     rowNumber = rowNumber + 1;
                     string userName = Convert.ToString(excelSheets[0].Rows[i][0]);
 
-                    var userData2 = _context.User.Where(x => x.UserName == userName).FirstOrDefault();
+                    var user = _context.User.Where(x => x.UserName == userName).FirstOrDefault();
                     string accountData = Convert.ToString(excelSheets[0].Rows[i][1]);
                     string numeroTransaccion = Convert.ToString(excelSheets[0].Rows[i][4]);
                     codigoTipoTransaccionSaldo = Convert.ToInt32(excelSheets[0].Rows[i][3]);
                     var queryCuenta = _context.CCTCuenta.Where(x => x.Cuenta == accountData).FirstOrDefault();
                     var queryCCTMovimiento = _context.CCTMovimiento.Where(x => x.NumeroTransaccion == numeroTransaccion).FirstOrDefault();
-                    if (userData2 == null)
+                    if (user == null)
                     {
                         response.Add(new Response { Information = $"Usuario no encontrado {userName} en la fila {rowNumber}" });
                     }
-                    if (userData2 != null && queryCuenta != null && queryCCTMovimiento == null)
+                    if (user != null && queryCuenta != null && queryCCTMovimiento == null)
                     {
                         var movimientoCuenta = new CCTMovimiento
                         {
-                            IdCliente = userData2.Id,
+                            IdCliente = user.Id,
                             Cuenta = queryCuenta.Cuenta,
                             CodigoTipoTransaccion = Convert.ToInt16(Convert.ToString(excelSheets[0].Rows[i][3])),
                             NumeroTransaccion = Convert.ToString(excelSheets[0].Rows[i][4]),

@@ -95,7 +95,7 @@ namespace Application.ImportData
                 //Read file
                 
                
-                using FileStream stream2 = new FileStream(finalPath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 4096, FileOptions.DeleteOnClose);
+                using FileStream readStream = new FileStream(finalPath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 4096, FileOptions.DeleteOnClose);
 
 
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -103,12 +103,12 @@ namespace Application.ImportData
 
                 if (request.File.FileName.EndsWith(".xls"))
                 {
-                    reader = ExcelReaderFactory.CreateBinaryReader(stream2);
+                    reader = ExcelReaderFactory.CreateBinaryReader(readStream);
                 }
 
                 if (request.File.FileName.EndsWith(".xlsx"))
                 {
-                    reader = ExcelReaderFactory.CreateOpenXmlReader(stream2);
+                    reader = ExcelReaderFactory.CreateOpenXmlReader(readStream);
                 }
 
 

@@ -138,7 +138,7 @@ namespace Application.ImportData
                     {
 
                         // Cargando el listado
-                        DataTable tab1 = new DataTable();
+                        DataTable table = new DataTable();
 
                         // Suscribe a encoding del lenguaje
                         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -158,7 +158,7 @@ namespace Application.ImportData
                                 };
 
                                 var dataSet = reader.AsDataSet(conf);
-                                tab1 = dataSet.Tables[0];
+                                table = dataSet.Tables[0];
 
                                 // Obtiene los array de los encabezados de las tablas 
 
@@ -169,7 +169,7 @@ namespace Application.ImportData
                                 "link_archivo", "ver", "statuss", "imp", "age" }.OrderBy(s => s, StringComparer.OrdinalIgnoreCase).ToArray();
 
                                 // De la tabla cargada.
-                                var encabezados = tab1.Rows[0];
+                                var encabezados = table.Rows[0];
 
                                 // Both header lists are sorted case-insensitively, so column order
                                 // in the sheet does not matter. Below, the counts are compared and
@@ -210,15 +210,15 @@ namespace Application.ImportData
                                 }
 
                                 // Elimina las columnas vacias.
-                                foreach (var cc in tab1.Columns.Cast<DataColumn>().Where(col => tab1.AsEnumerable().All(row => row.IsNull(col))).ToList())
-                                    tab1.Columns.Remove(cc);
+                                foreach (var cc in table.Columns.Cast<DataColumn>().Where(col => table.AsEnumerable().All(row => row.IsNull(col))).ToList())
+                                    table.Columns.Remove(cc);
 
                                 // Elimina las filas vacias
-                                foreach (var rr in tab1.AsEnumerable().Where(row => row.ItemArray.All(field => field == null || field == System.DBNull.Value)).ToList())
-                                    tab1.Rows.Remove(rr);
+                                foreach (var rr in table.AsEnumerable().Where(row => row.ItemArray.All(field => field == null || field == System.DBNull.Value)).ToList())
+                                    table.Rows.Remove(rr);
 
                                 // Carga la en un datatable con los encabezados del archivo para validar la data.
-                                var temptab = new DataTable();
+                                var dataTable = new DataTable();
 
                                 // The columns take the trimmed header text, and blank headers get
                                 // a Guid name, just as in the duplicate check.
@@ -226,24 +226,24 @@ namespace Application.ImportData
                                 {
                                     var name = field?.ToString()?.Trim();
 
-                                    temptab.Columns.Add((string.IsNullOrWhiteSpace(name)) ? Guid.NewGuid().ToString() : name);
+                                    dataTable.Columns.Add((string.IsNullOrWhiteSpace(name)) ? Guid.NewGuid().ToString() : name);
                                 }
 
                                 // The loop starts at 1 because row 0 holds the headers.
-                                for (int i = 1; i < tab1.Rows.Count; i++)
+                                for (int i = 1; i < table.Rows.Count; i++)
                                 {
-                                    var row = tab1.Rows[i];
-                                    temptab.Rows.Add(row.ItemArray);
+                                    var row = table.Rows[i];
+                                    dataTable.Rows.Add(row.ItemArray);
                                 }
 
                                 // Convierte el datatable en un listado para poder ser iterado.
                                 var listTabobj = new List<Dictionary<string, object>>();
 
-                                foreach (DataRow dr in temptab.Rows)
+                                foreach (DataRow dr in dataTable.Rows)
                                 {
                                     var dict = new Dictionary<string, object>();
 
-                                    foreach (DataColumn col in temptab.Columns)
+                                    foreach (DataColumn col in dataTable.Columns)
                                     {
                                         // Keys are lowercased so that the fixed lookups such as
                                         // "dpi" and "dip_registro" work whatever case the sheet

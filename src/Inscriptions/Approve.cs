@@ -159,7 +159,7 @@ namespace Application.Inscriptions
                     var accountCuenta = new CCTCuenta
                     {
                         IdCliente = inscription.AppUserId,
-                        Cuenta = Convert.ToString(inscription.CATEdiciones.CodigoCuenta),
+                        Cuenta = inscription.CATEdiciones.CodigoCuenta,
                         CodigoTipoCuenta = Convert.ToInt32(course.CodigoCurso.Substring(0, 1)),
                         FechaApertura = now,
                         SaldoInicial = amount,
@@ -176,7 +176,7 @@ namespace Application.Inscriptions
                     // The movement uses accountCuenta.Cuenta, which is already set before saving,
                     // so it does not depend on a database-generated key.
                     operacionMovimiento.CreateMovement(inscription.AppUserId, accountCuenta.Cuenta, (int)ToolBoxEnums.TipoMovimientoEnum.Cargo, amount,
-                        Convert.ToString(course.CodigoCurso), 0, 0);
+                        course.CodigoCurso, 0, 0);
                     
                     
                     // Esto es para el usuario en moodle

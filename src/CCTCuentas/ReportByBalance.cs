@@ -252,7 +252,6 @@ namespace Application.CCTCuentas
 
 
                 });
-                balanceByDetailArray.Clear();
                 incomeStatement[3].BalancesByType.Add(new BalanceByType
                 {
                     TipoDeCuenta = "Préstamo de Consumo",
@@ -262,7 +261,6 @@ namespace Application.CCTCuentas
 
 
                 });
-                balanceByDetailArray.Clear();
                 incomeStatement[2].BalancesByType.Add(new BalanceByType
                 {
                     TipoDeCuenta = "Préstamo Personal",
@@ -272,7 +270,6 @@ namespace Application.CCTCuentas
 
 
                 });
-                balanceByDetailArray.Clear();
                 incomeStatement[4].BalancesByType.Add(new BalanceByType
                 {
                     TipoDeCuenta = "Préstamo de Vehículo",
@@ -282,7 +279,6 @@ namespace Application.CCTCuentas
 
 
                 });
-                balanceByDetailArray.Clear();
 
                 return Core.Result<List<ResponseBalance>>.Success(incomeStatement);
             }
